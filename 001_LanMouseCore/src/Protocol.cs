@@ -8,7 +8,8 @@ public enum InputKind
     Wheel,
     KeyDown,
     KeyUp,
-    ReleaseAll
+    ReleaseAll,
+    ScreenEnter
 }
 
 public enum ComputerRole
