@@ -29,7 +29,7 @@ public sealed record FileOffer(Guid Id, long Revision, ClipboardFile[] Entries)
                 if (name.Length is < 1 or > 255 || name == "." || name == ".." || name.EndsWith(' ') || name.EndsWith('.') || name.Any(c => c < ' ' || "<>:\"|?*".Contains(c)) || stem == "CON" || stem == "PRN" || stem == "AUX" || stem == "NUL" || stem.Length == 4 && (stem.StartsWith("COM") || stem.StartsWith("LPT")) && (char.IsDigit(stem[3]) || "¹²³".Contains(stem[3]))) throw new InvalidDataException("文件名不是有效的Windows文件名。");
             }
             // Paths are compared case-insensitively, so "A/b" and "a/B" count as duplicates.
-            if (entry.Length is < 0 or > 107374182400 || (entry.Directory && entry.Length != 0) || entry.ModifiedUtcTicks is < DateTime.MinValue.Ticks or > DateTime.MaxValue.Ticks || !parents.TryAdd(entry.Path, entry.Directory)) throw new InvalidDataException("文件清单包含重复或无效条目。");
+            if (entry.Length is < 0 or > 107374182400 || (entry.Directory && entry.Length != 0) || entry.ModifiedUtcTicks < DateTime.MinValue.Ticks || entry.ModifiedUtcTicks > DateTime.MaxValue.Ticks || !parents.TryAdd(entry.Path, entry.Directory)) throw new InvalidDataException("文件清单包含重复或无效条目。");
             var separator = entry.Path.LastIndexOf('/');
             // A parent folder must come earlier in Entries than its children. A child listed
             // before its folder, or under a path recorded as a file, is rejected.

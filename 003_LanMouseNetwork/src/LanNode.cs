@@ -97,7 +97,7 @@ public sealed partial class LanNode : IAsyncDisposable
         {
             // Saved peers are seeded with a last-seen time of MinValue. They show as offline until
             // discovery sees them, but pruning keeps them because they are remembered.
-            SeenPeer item = new(new() { Kind = "Advertisement", DeviceId = saved.DeviceId, Name = saved.Name, Role = ComputerRole.Peer, ControlPort = saved.Port });
+            SeenPeer item = new(new() { Kind = "Advertisement", DeviceId = saved.DeviceId, Name = saved.Name, Role = ComputerRole.Secondary, ControlPort = saved.Port });
             foreach (string text in saved.Addresses)
                 if (IPAddress.TryParse(text, out IPAddress? address))
                     item.Endpoints[new(address, saved.Port)] = DateTimeOffset.MinValue;
@@ -123,7 +123,7 @@ public sealed partial class LanNode : IAsyncDisposable
             // network that appears afterwards.
             loops.Add(Task.Run(MainLoopAsync)); return Task.CompletedTask;
         }
-        if (settings.Role == ComputerRole.Peer)
+        if (settings.Role == ComputerRole.Secondary)
         {
             // Listeners start before discovery answers, so the advertised ControlPort is the real
             // bound port and not zero.
@@ -187,6 +187,7 @@ public sealed partial class LanNode : IAsyncDisposable
                     bindings.Snapshot.Peers.FirstOrDefault(p => p.DeviceId == selected) is null) continue;
                 control = selected.Value;
             }
+            await WakeIfOfflineAsync(control);
             // The result is ignored; a failed attempt is simply retried on the next pass after
             // another scan.
             _ = await ConnectAsync(control, stop.Token, false);
@@ -229,7 +230,8 @@ public sealed partial class LanNode : IAsyncDisposable
         lock (gate)
         {
             PruneDiscoveredPeers();
-            if (connectedPeer is null && bindings.Snapshot.SelectedPeer is null)
+            // Only a main reports its search; a secondary's status tells of its main and session.
+            if (settings.Role == ComputerRole.Main && connectedPeer is null && bindings.Snapshot.SelectedPeer is null)
                 status = options.Interfaces().Count == 0 ? "未找到可用的私有局域网" :
                     peers.Count == 0 ? "正在搜索副电脑；请确认副电脑已运行，并检查防火墙或Wi-Fi隔离" : $"已发现{peers.Count}台副电脑，选择后直接连接";
         }
@@ -307,7 +309,7 @@ public sealed partial class LanNode : IAsyncDisposable
         // connection follows through ConnectAsync.
         WireMessage identity = await WireProtocol.ReadAsync(stream, timeout.Token);
         if (identity.Kind != "Identity" || identity.Version != 1 ||
-            identity.Role != ComputerRole.Peer || identity.DeviceId == Guid.Empty ||
+            identity.Role != ComputerRole.Secondary || identity.DeviceId == Guid.Empty ||
             !DeviceCredential.Matches(stream.RemoteCertificate, identity.DeviceId))
             throw new InvalidDataException("这个地址不是兼容的副电脑。");
         string name = DeviceName.Normalize(identity.Name);
@@ -319,7 +321,7 @@ public sealed partial class LanNode : IAsyncDisposable
                 Kind = "Advertisement",
                 DeviceId = identity.DeviceId,
                 Name = name,
-                Role = ComputerRole.Peer,
+                Role = ComputerRole.Secondary,
                 ControlPort = targetPort
             });
             item.Endpoints[new(ip, targetPort)] = DateTimeOffset.UtcNow;
@@ -440,7 +442,9 @@ public sealed partial class LanNode : IAsyncDisposable
                         connectedPeer = id;
                         connectedName = name;
                     }
+                    if (hello.Join) bindings.SavePeer(new(id, name, target.Address, target.Port, DeviceCredential.Fingerprint(stream.RemoteCertificate)));
                     bindings.Select(id);
+                    options.FileClipboard?.RememberPeer(id);
                     SetPeer(id, PeerStatus.Connected, "已连接");
                     SetStatus("已连接副电脑：" + name);
                     // Ownership moves to the heartbeat task. Nulling the locals keeps the catch
@@ -518,6 +522,7 @@ public sealed partial class LanNode : IAsyncDisposable
                         RecordDiagnostic(new("display", "remote-topology-changed") { PeerId = id, SessionId = sessionId, TopologyVersion = remote.Version });
                         Notify();
                     }
+                    if (response.WakeMacAddresses.Length > 0) bindings.SaveMacAddresses(id, response.WakeMacAddresses);
                     long latency = Environment.TickCount64 - start;
                     // Round trips of 100 ms or more are recorded, e.g. start 5000 and reply at
                     // 5120 ticks gives 120 ms.
@@ -603,7 +608,7 @@ public sealed partial class LanNode : IAsyncDisposable
             WireMessage hello = await WireProtocol.ReadAsync(stream, handshake.Token);
             if (hello.Kind is "Probe")
             {
-                if (settings.Role != ComputerRole.Peer || hello.Role != ComputerRole.Main ||
+                if (settings.Role != ComputerRole.Secondary || hello.Role != ComputerRole.Main ||
                     hello.Version != 1 || hello.DeviceId == Guid.Empty)
                     throw new InvalidDataException("探测请求身份无效。");
                 await WireProtocol.WriteAsync(stream, new()
@@ -662,8 +667,9 @@ public sealed partial class LanNode : IAsyncDisposable
                 serverSession = session; serverSessionId = hello.SessionId;
             }
             peerId = hello.DeviceId; sessionId = hello.SessionId;
+            if (hello.Join) { bindings.SaveMain(binding with { Fingerprint = DeviceCredential.Fingerprint(stream.RemoteCertificate) }); options.FileClipboard?.RememberPeer(peerId); }
             SetPeer(hello.DeviceId, PeerStatus.Connected, "已连接");
-            SetStatus("已连接副电脑：" + (connectedName = binding.Name));
+            SetStatus("已连接主电脑：" + (connectedName = binding.Name));
             RecordDiagnostic(new("network", "server-session-started") { PeerId = hello.DeviceId, SessionId = hello.SessionId });
             await WireProtocol.WriteAsync(stream, new()
             {
@@ -777,7 +783,7 @@ public sealed partial class LanNode : IAsyncDisposable
                 DeviceId = settings.DeviceId,
                 SessionId = hello.SessionId
             }, lifetime.Token);
-            await FileChannel.SynchronizeAsync(stream, store, lifetime.Token);
+            await FileChannel.ServeAsync(stream, store, lifetime.Token);
         }
         finally { fileGate.Release(); }
     }
@@ -1099,7 +1105,7 @@ public sealed partial class LanNode : IAsyncDisposable
                 // serialized reply fits 32768 bytes, possibly down to zero.
                 FileSearchHit[] hits = [.. result.Hits.Take(40)];
                 while (hits.Length > 0 && JsonSerializer.SerializeToUtf8Bytes(response with { SearchReply = result with { Hits = hits } }).Length > 32768)
-                    hits = hits[..^1];
+                    Array.Resize(ref hits, hits.Length - 1);
                 timeout.Token.ThrowIfCancellationRequested();
                 // Tickets are replaced only after a completed search, so a cancelled search leaves
                 // earlier tickets valid.

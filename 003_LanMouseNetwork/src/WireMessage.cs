@@ -28,6 +28,10 @@ internal sealed record WireMessage {
   public FileSearchQuery? Search { get; init; }
   public FileSearchReply? SearchReply { get; init; }
   public string ResultToken { get; init; } = "";
+  /// <summary>A hello without a saved binding asks the secondary to pair with this main.</summary>
+  public bool Join { get; init; }
+  /// <summary>The code the secondary shows after a join; "-" in a hello announces an unbinding.</summary>
+  public string PairingCode { get; init; } = "";
 }
 
 internal static class WireProtocol {
