@@ -26,6 +26,17 @@ internal static class AppTheme
     /// marks which controls are already themed, so size handlers are never attached twice.
     /// </summary>
     private static readonly ConditionalWeakTable<Control, object> themedControls = new();
+    private static readonly bool OnMono = Type.GetType("Mono.Runtime") is not null;
+
+    /// <summary>
+    /// Control.DeviceDpi, which Mono's Windows Forms lacks (reading it there throws
+    /// MissingMethodException). Mono does not scale windows by DPI, so 96 matches its layout.
+    /// </summary>
+    internal static int Dpi(Control control) => OnMono ? 96 : DeviceDpi(control);
+
+    // Out of line so that Mono never compiles the missing member's reference.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int DeviceDpi(Control control) => control.DeviceDpi;
 
     /// <summary>
     /// The corner diameter is capped at the shorter side and is never below 1. Without the cap,
@@ -52,7 +63,7 @@ internal static class AppTheme
     internal static void Round(Control control, float radius)
     {
         if (control.Width < 1 || control.Height < 1) return;
-        using var path = Rounded(new RectangleF(0, 0, control.Width, control.Height), radius * control.DeviceDpi / 96f);
+        using var path = Rounded(new RectangleF(0, 0, control.Width, control.Height), radius * Dpi(control) / 96f);
         // The new region is assigned before the old one is disposed, so the control never holds a
         // disposed region.
         var previous = control.Region;
@@ -107,7 +118,7 @@ internal static class AppTheme
                 StyleButton(button, primary);
                 button.Padding = new Padding(10, 3, 10, 3);
                 // The 34-pixel minimum height is scaled from 96 dpi: 34 at 96 dpi, 51 at 144 dpi.
-                if (button.AutoSize) button.MinimumSize = new Size(0, 34 * button.DeviceDpi / 96);
+                if (button.AutoSize) button.MinimumSize = new Size(0, 34 * Dpi(button) / 96);
                 break;
             case DataGridView grid:
                 grid.BackgroundColor = Surface;
@@ -115,16 +126,18 @@ internal static class AppTheme
                 grid.EnableHeadersVisualStyles = false;
                 grid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
                 grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
+                // The grid's font is given to both styles: Mono paints with the style's own font
+                // and throws when it is null.
                 grid.ColumnHeadersDefaultCellStyle = new()
                 {
-                    BackColor = Button, ForeColor = Text,
+                    BackColor = Button, ForeColor = Text, Font = grid.Font,
                     SelectionBackColor = Button, SelectionForeColor = Text,
                     Padding = new(8, 7, 8, 7)
                 };
                 grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
                 grid.DefaultCellStyle = new()
                 {
-                    BackColor = Surface, ForeColor = Text,
+                    BackColor = Surface, ForeColor = Text, Font = grid.Font,
                     SelectionBackColor = Primary, SelectionForeColor = Text,
                     Padding = new(8, 6, 8, 6)
                 };

@@ -8,6 +8,7 @@ internal class ThemedButton : Button
 {
     private bool hover, pressed;
     internal ThemedButton() { DoubleBuffered = true; }
+    internal new int DeviceDpi => AppTheme.Dpi(this);
     protected override void OnMouseEnter(EventArgs e)
     {
         hover = true; base.OnMouseEnter(e); Invalidate();

@@ -25,16 +25,16 @@ internal static class ChoicePaint
         var text = TextRenderer.MeasureText(control.Text, control.Font);
         // Preferred size is the text size plus room for the indicator and gap, with a 4-pixel
         // vertical margin. At 96 dpi, text of 50x15 gives a size of 80x22.
-        return new Size(text.Width + 30 * control.DeviceDpi / 96,
+        return new Size(text.Width + 30 * AppTheme.Dpi(control) / 96,
             Math.Max(text.Height,
-                18 * control.DeviceDpi / 96) + 4);
+                18 * AppTheme.Dpi(control) / 96) + 4);
     }
     internal static void Draw(Control control, Graphics graphics, bool selected, bool radio)
     {
         graphics.Clear(control.Parent?.BackColor ?? AppTheme.Background);
         graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         // The indicator is 16 pixels at 96 dpi and is centred vertically.
-        var size = 16f * control.DeviceDpi / 96;
+        var size = 16f * AppTheme.Dpi(control) / 96;
         var box = new RectangleF(1, (control.Height - size) / 2, size, size);
         using var pen = new Pen(selected ? AppTheme.Accent : AppTheme.Muted, 1.4f);
         using var mark = new SolidBrush(AppTheme.Accent);

@@ -9,6 +9,7 @@ namespace LanMouse.App;
 internal class ThemedForm : Form
 {
     private int HeaderHeight => 38 * DeviceDpi / 96;
+    internal new int DeviceDpi => AppTheme.Dpi(this);
     private Button? close, minimize, maximize;
     private bool themed;
 

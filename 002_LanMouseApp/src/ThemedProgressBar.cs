@@ -8,6 +8,7 @@ internal sealed class ThemedProgressBar : Control
 {
     private int value;
     private ProgressBarStyle style;
+    internal new int DeviceDpi => AppTheme.Dpi(this);
     internal ThemedProgressBar()
     {
         DoubleBuffered = true;
