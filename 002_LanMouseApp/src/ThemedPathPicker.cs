@@ -253,6 +253,24 @@ internal sealed partial class ThemedPathPicker : ThemedForm
         }
     }
 
+    private void CreateDirectory()
+    {
+        try
+        {
+            // Takes the first free name, so an existing folder is never reused.
+            var path = Path.Combine(directory, "新建文件夹");
+            for (var i = 2; Directory.Exists(path) || File.Exists(path); i++)
+                path = Path.Combine(directory, $"新建文件夹 ({i})");
+            Directory.CreateDirectory(path);
+            _ = NavigateAsync(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            status.ForeColor = AppTheme.Error;
+            status.Text = ex.Message;
+        }
+    }
+
     protected override void Dispose(bool disposing)
     {
         // Guards against running this twice, and cancels any listing still in progress before the
