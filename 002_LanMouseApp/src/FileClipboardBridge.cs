@@ -198,7 +198,7 @@ internal sealed class FileClipboardBridge : IDisposable
                                         // status once the bridge is gone.
                                         if (!disposed)
                                         {
-                                            store.SetStatus("无法复制这些文件：" + exception.Message, 0, 0, false, LanMouse.Network.FileTransferPhase.Failed);
+                                            store.SetStatus("无法复制这些文件：" + exception.Message, 0, 0, false, LanMouse.Network.FileTransferPhase.Error);
                                         }
                                     }
                                 });
@@ -238,7 +238,7 @@ internal sealed class FileClipboardBridge : IDisposable
                 lastSequence = clipboard.Sequence;
                 ownedSequence = lastSequence;
                 pending = null;
-                store.SetStatus($"已接收{delivered.Paths.Length}个项目，可以粘贴", 0, 0, false, LanMouse.Network.FileTransferPhase.Completed);
+                store.SetStatus($"已接收{delivered.Paths.Length}个项目，可以粘贴", 0, 0, false, LanMouse.Network.FileTransferPhase.Ready);
             }
             else
             {
@@ -283,7 +283,9 @@ internal sealed class FileClipboardBridge : IDisposable
         internal ClipboardListener(Action changed)
         {
             this.changed = changed;
-            CreateHandle(new System.Windows.Forms.CreateParams { Parent = new IntPtr(-3) });
+            // HWND_MESSAGE (-3) is Windows only; Mono's X11 backend has no such parent (and needs a
+            // caption), so there a hidden top-level window takes the stand-in registration.
+            CreateHandle(new System.Windows.Forms.CreateParams { Caption = "", Parent = Environment.OSVersion.Platform == PlatformID.Win32NT ? new IntPtr(-3) : IntPtr.Zero });
             registered = AddClipboardFormatListener(Handle);
         }
 
@@ -302,7 +304,9 @@ internal sealed class FileClipboardBridge : IDisposable
             {
                 RemoveClipboardFormatListener(Handle);
             }
-            DestroyHandle();
+            // Mono's X11 backend can destroy only a control's window (a plain NativeWindow throws
+            // InvalidCastException); there the hidden window is let go and ends with the process.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) DestroyHandle(); else ReleaseHandle();
         }
     }
 }

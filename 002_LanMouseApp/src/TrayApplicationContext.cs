@@ -685,7 +685,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 // Validate against the exact inventory the user arranged; a
                 // disconnecting peer must not turn this save into an exception.
                 var arrangedRemote = node?.RemoteTopology ?? throw new IOException("副电脑已断开，请重新连接。");
-                new LayoutStore(this.store.DirectoryPath).Save(savedLayout, catalog.Get(), arrangedRemote);
+                new LayoutStore(this.store.DirectoryPath).Save(savedLayout, catalog.Get(), arrangedRemote, clearNotice: true);
                 diagnostics.Record(new("layout", "saved")
                 {
                     DeviceId = current.DeviceId,
@@ -1133,7 +1133,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         var phase = fileClipboard?.Status;
         // Incoming transfers always defer the restart; an outgoing one only while a peer is
         // connected, since otherwise nothing is receiving it.
-        var busy = phase is { Busy: true, Phase: FileTransferPhase.Offered or FileTransferPhase.Accepted or FileTransferPhase.Receiving }
+        var busy = phase is { Busy: true, Phase: FileTransferPhase.Waiting or FileTransferPhase.Receiving }
             // Sending only holds the update back while the peer is connected.
             || phase is { Busy: true, Phase: FileTransferPhase.Sending } && snapshot.ConnectedName is not null;
         if (busy) return "正在传输文件";
