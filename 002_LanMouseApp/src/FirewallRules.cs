@@ -143,7 +143,7 @@ internal static class FirewallRules {
                     return false;
                 }
 
-                if (!process.WaitForExit(wait)) {
+                if (!process.WaitForExit((int)wait.TotalMilliseconds)) {
                     log?.Warn($"防火墙{action}超时");
                     // The script may still be running; leave its copy in place.
                     temporaryScript = null;

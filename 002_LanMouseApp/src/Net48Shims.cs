@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 
 namespace LanMouse.App;
 
@@ -15,5 +16,21 @@ internal static class Net48Shims
     extension(Task task)
     {
         public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
+    // net48's HttpRequestException carries no status code and HttpStatusCode has no 429, while
+    // ResumableDownloader classifies failures by both; the code travels in the exception's Data.
+    internal const HttpStatusCode TooManyRequests = (HttpStatusCode)429;
+
+    internal static HttpRequestException WithStatus(string message, HttpStatusCode status)
+    {
+        var error = new HttpRequestException(message);
+        error.Data["StatusCode"] = status;
+        return error;
+    }
+
+    extension(HttpRequestException error)
+    {
+        public HttpStatusCode? StatusCode => error.Data["StatusCode"] as HttpStatusCode?;
     }
 }

@@ -44,10 +44,10 @@ internal sealed class ResumableDownloader : IFileDownloader, IDisposable
         this.backoff = backoff ?? (n => TimeSpan.FromSeconds(n switch { 1 => 2, 2 => 8, _ => 30 }));
         this.idleTimeout = idleTimeout ?? TimeSpan.FromSeconds(60);
         {
-            handler ??= new SocketsHttpHandler
+            // net48 has no SocketsHttpHandler (nor its connect timeout); the idle timeout below
+            // also bounds connecting.
+            handler ??= new HttpClientHandler
             {
-                ConnectTimeout = TimeSpan.FromSeconds(15),
-                PooledConnectionLifetime = TimeSpan.FromMinutes(5),
                 // 更新包本身已经压缩，避免额外 gzip 破坏断点续传的偏移量语义。
                 AutomaticDecompression = DecompressionMethods.None,
             };
@@ -62,7 +62,7 @@ internal sealed class ResumableDownloader : IFileDownloader, IDisposable
     /// <summary>瞬时故障值得重试；其余 4xx 等继续判为硬失败。</summary>
     public static bool Transient(Exception e) => e switch
     {
-        HttpRequestException { StatusCode: { } c } => (int)c >= 500 || c is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests,
+        HttpRequestException { StatusCode: { } c } => (int)c >= 500 || c is HttpStatusCode.RequestTimeout or Net48Shims.TooManyRequests,
         IOException or TimeoutException or OperationCanceledException => true,
         _ => false,
     };
@@ -140,8 +140,8 @@ internal sealed class ResumableDownloader : IFileDownloader, IDisposable
         // These statuses are rethrown as HttpRequestException carrying the code so Transient
         // classifies them as retryable; other non-success codes fail hard through
         // EnsureSuccessStatusCode.
-        if ((int)response.StatusCode >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests) {
-            throw new HttpRequestException($"服务器暂时不可用（{(int)response.StatusCode}）。", null, response.StatusCode);
+        if ((int)response.StatusCode >= 500 || response.StatusCode is HttpStatusCode.RequestTimeout or Net48Shims.TooManyRequests) {
+            throw Net48Shims.WithStatus($"服务器暂时不可用（{(int)response.StatusCode}）。", response.StatusCode);
         }
         response.EnsureSuccessStatusCode();
 
@@ -156,8 +156,14 @@ internal sealed class ResumableDownloader : IFileDownloader, IDisposable
             Resumes++;
             log?.Info($"从断点继续下载（{existing}/{total} 字节）");
         } else {
-            // A 200, or a 206 starting elsewhere, means the body is the whole file, so the local
-            // part is truncated via FileMode.Create below.
+            // A 200, or a 206 from byte 0, means the body is the whole file, so the local part is
+            // truncated via FileMode.Create below. A 206 from elsewhere is only a fragment: it
+            // must not become the whole file, so the part goes and the retry starts over.
+            if (response.StatusCode == HttpStatusCode.PartialContent && response.Content.Headers.ContentRange?.From is not (null or 0)) {
+                DeleteQuietly(part);
+                DeleteQuietly(part + ".json");
+                throw new IOException("服务器返回的续传位置不符，已丢弃旧的部分下载。");
+            }
             existing = 0;
             total = response.Content.Headers.ContentLength ?? -1;
         }
@@ -171,9 +177,9 @@ internal sealed class ResumableDownloader : IFileDownloader, IDisposable
             JsonSerializer.SerializeToUtf8Bytes(new PartInfo(url, etag, modified, total)),
             token).ConfigureAwait(false);
 
-        await using (var output = new FileStream(part, resumed ? FileMode.Append : FileMode.Create,
+        using (var output = new FileStream(part, resumed ? FileMode.Append : FileMode.Create,
             FileAccess.Write, FileShare.None, bufferSize: 81920, true)) {
-            await using var input = await response.Content.ReadAsStreamAsync(idle.Token).ConfigureAwait(false);
+            using var input = await response.Content.ReadAsStreamAsync(idle.Token).ConfigureAwait(false);
             var buffer = new byte[81920];
             var done = existing;
             var lastPercent = -1;

@@ -82,7 +82,7 @@ internal sealed class UpdateFeedSource : SimpleWebSource
         }
 
         string actual;
-        await using (var stream = File.OpenRead(localFile)) {
+        using (var stream = File.OpenRead(localFile)) {
             actual = Convert.ToHexString(
                 await System.Security.Cryptography.SHA512.HashDataAsync(stream, cancelToken).ConfigureAwait(false));
         }
