@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using LanMouse.App;
 using LanMouse.Core;
 using LanMouse.Network;
@@ -29,17 +27,16 @@ public sealed class FileBridgeTests : IDisposable
     public async Task CopiedFolderIsPastedOnTheOtherComputerAndNotEchoedBack()
     {
         var folder = Path.Combine(root, "src", "资料");
-        var sources = new[] { Write(Path.Combine(folder, "a.txt"), 11), Write(Path.Combine(folder, "b.bin"), 200_000) };
+        var sources = new[] { Loopback.Write(Path.Combine(folder, "a.txt"), 11), Loopback.Write(Path.Combine(folder, "b.bin"), 200_000) };
         var (mainStore, peerStore) = (new FileClipboardStore(Path.Combine(root, "main")), new FileClipboardStore(Path.Combine(root, "peer")));
         var (mainFile, peerFile) = (Path.Combine(root, "main.clip"), Path.Combine(root, "peer.clip"));
         var (mainClipboard, peerClipboard) = (new FileClipboardStandIn(mainFile), new FileClipboardStandIn(peerFile));
         var incoming = 0;
         peerStore.Receiving += _ => Interlocked.Increment(ref incoming);
         var secondary = new DeviceSettings { DisplayName = "副机", Role = ComputerRole.Secondary };
-        var loopback = new[] { new LanInterface(IPAddress.Loopback, IPAddress.Parse("127.255.255.255")) };
-        NetworkOptions Options(FileClipboardStore store) => new()
+        NetworkOptions Options(FileClipboardStore store) => Loopback.Options(Loopback.FreeUdpPort()) with
         {
-            FileClipboard = store, Interfaces = () => loopback, DiscoveryPort = FreeUdpPort(), ControlPort = 0, AllowLoopback = true,
+            FileClipboard = store,
             TopologyProvider = _ => DisplayTopology.Create(secondary.DeviceId, [new DisplayInfo("D1", "屏幕1", new PixelRect(0, 0, 1920, 1080), 96, 96, true)])
         };
         await using var peer = new LanNode(secondary, Path.Combine(root, "peer"), Options(peerStore));
@@ -57,7 +54,7 @@ public sealed class FileBridgeTests : IDisposable
 
         Put(mainFile, "files", folder);
         var copied = mainClipboard.Sequence;
-        await Until(() => { Pump(); return peerClipboard.IsRemoteMirror && peerClipboard.ReadFiles().Length > 0; });
+        await Loopback.Until(() => { Pump(); return peerClipboard.IsRemoteMirror && peerClipboard.ReadFiles().Length > 0; }, 20);
         var pasted = Assert.Single(peerClipboard.ReadFiles());
         Assert.Equal(peerStore.LastReceived!.Paths, [pasted]);
         Assert.Equal("资料", Path.GetFileName(pasted));
@@ -92,7 +89,7 @@ public sealed class FileBridgeTests : IDisposable
     {
         var store = new FileClipboardStore(Path.Combine(root, "s"));
         var file = Path.Combine(root, "c.clip");
-        var (first, second) = (Write(Path.Combine(root, "first.txt"), 1), Write(Path.Combine(root, "second.txt"), 2));
+        var (first, second) = (Loopback.Write(Path.Combine(root, "first.txt"), 1), Loopback.Write(Path.Combine(root, "second.txt"), 2));
         Put(file, "files", first);
         // Another copy lands while the bridge is reading the first one's list.
         var clipboard = new Torn(new FileClipboardStandIn(file), () => Put(file, "files", second));
@@ -103,7 +100,7 @@ public sealed class FileBridgeTests : IDisposable
         Assert.Null(store.Shared);
 
         bridge.Poll();
-        await Until(() => store.Shared is not null);
+        await Loopback.Until(() => store.Shared is not null, 20);
         Assert.Equal(["second.txt"], store.Shared!.Roots);
     }
 
@@ -142,21 +139,6 @@ public sealed class FileBridgeTests : IDisposable
     void Put(string file, string kind, params string[] paths) =>
         File.WriteAllLines(file, [(++sequence + 100).ToString(), kind, .. paths]);
 
-    static string Write(string path, int length)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var bytes = new byte[length];
-        new Random(length).NextBytes(bytes);
-        File.WriteAllBytes(path, bytes);
-        return path;
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 400 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
-
     /// <summary>Keeps polling long enough for a wrong transfer to have started.</summary>
     static async Task Settle(Action pump)
     {
@@ -165,12 +147,6 @@ public sealed class FileBridgeTests : IDisposable
             pump();
             await Task.Delay(100);
         }
-    }
-
-    static int FreeUdpPort()
-    {
-        using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
     }
 
     sealed class Torn(IFileClipboardAccess inner, Action? change) : IFileClipboardAccess

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using LanMouse.Core;
 using LanMouse.Network;
 using Xunit;
@@ -22,7 +20,7 @@ public sealed class FileClipboardStoreTests : IDisposable
     public async Task CopiedFolderAndFileArriveOnTheOtherComputerAndCopyComesBack()
     {
         var folder = Directory.CreateDirectory(Path.Combine(root, "src", "资料")).FullName;
-        var sources = new[] { Write(Path.Combine(folder, "a.txt"), 5), Write(Path.Combine(folder, "深", "b.bin"), 300_000), Write(Path.Combine(root, "src", "loose.txt"), 0) };
+        var sources = new[] { Loopback.Write(Path.Combine(folder, "a.txt"), 5), Loopback.Write(Path.Combine(folder, "深", "b.bin"), 300_000), Loopback.Write(Path.Combine(root, "src", "loose.txt"), 0) };
         foreach (var source in sources)
             File.SetLastWriteTimeUtc(source, new DateTime(2020, 5, 6, 7, 8, source.Length % 60, DateTimeKind.Utc));
         var mainStore = new FileClipboardStore(Path.Combine(root, "main"));
@@ -30,14 +28,9 @@ public sealed class FileClipboardStoreTests : IDisposable
         var peerGot = Arrival(peerStore);
         var mainGot = Arrival(mainStore);
         var secondary = Settings("副机", ComputerRole.Secondary);
-        var loopback = new[] { new LanInterface(IPAddress.Loopback, IPAddress.Parse("127.255.255.255")) };
-        NetworkOptions Options(FileClipboardStore store) => new()
+        NetworkOptions Options(FileClipboardStore store) => Loopback.Options(Loopback.FreeUdpPort()) with
         {
             FileClipboard = store,
-            Interfaces = () => loopback,
-            DiscoveryPort = FreeUdpPort(),
-            ControlPort = 0,
-            AllowLoopback = true,
             TopologyProvider = _ => DisplayTopology.Create(secondary.DeviceId, [new("1", "屏幕", new(0, 0, 800, 600), 96, 96, true)])
         };
         await using var peer = new LanNode(secondary, Path.Combine(root, "peer"), Options(peerStore));
@@ -61,7 +54,7 @@ public sealed class FileClipboardStoreTests : IDisposable
         Assert.Same(got, peerStore.LastReceived);
 
         // A copy made on the secondary travels back, and is not echoed to the secondary again.
-        var back = Write(Path.Combine(root, "back", "回来.txt"), 7);
+        var back = Loopback.Write(Path.Combine(root, "back", "回来.txt"), 7);
         peerStore.PublishPaths([back], peerStore.InvalidateLocal());
         var returned = await mainGot.Task.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.Equal(File.ReadAllBytes(back), File.ReadAllBytes(returned.Paths.Single()));
@@ -73,7 +66,7 @@ public sealed class FileClipboardStoreTests : IDisposable
     public void OlderRemoteCopyIsNotPulledAndStaleOrInvalidSelectionIsNotShared()
     {
         var store = new FileClipboardStore(Path.Combine(root, "a"));
-        var file = Write(Path.Combine(root, "x.txt"), 3);
+        var file = Loopback.Write(Path.Combine(root, "x.txt"), 3);
         var remote = new FileOffer(Guid.NewGuid(), 5, []);
         store.Observe(remote);
         Assert.Same(remote, store.VisibleRemote(remote));
@@ -92,7 +85,7 @@ public sealed class FileClipboardStoreTests : IDisposable
         store.Observe(shared);
         Assert.Same(shared, store.VisibleRemote(null));
 
-        var reserved = Write(Path.Combine(root, "CON.txt"), 1);
+        var reserved = Loopback.Write(Path.Combine(root, "CON.txt"), 1);
         var error = Assert.Throws<InvalidDataException>(() => store.PublishPaths([reserved], store.InvalidateLocal()));
         Assert.Equal("文件名不是有效的Windows文件名。", error.Message);
         Assert.Null(store.Shared);
@@ -149,20 +142,5 @@ public sealed class FileClipboardStoreTests : IDisposable
         return done;
     }
 
-    static string Write(string path, int length)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var bytes = new byte[length];
-        new Random(length).NextBytes(bytes);
-        File.WriteAllBytes(path, bytes);
-        return path;
-    }
-
     static DeviceSettings Settings(string name, ComputerRole role) => new() { DisplayName = name, Role = role };
-
-    static int FreeUdpPort()
-    {
-        using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
-    }
 }

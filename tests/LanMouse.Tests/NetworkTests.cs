@@ -1,6 +1,4 @@
 using System.Buffers.Binary;
-using System.Net;
-using System.Net.Sockets;
 using LanMouse.Core;
 using LanMouse.Network;
 using Xunit;
@@ -13,7 +11,7 @@ namespace LanMouse.Tests;
 public sealed class NetworkTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), "lanmouse-net-" + Guid.NewGuid().ToString("N"));
-    private readonly int discoveryPort = FreeUdpPort();
+    private readonly int discoveryPort = Loopback.FreeUdpPort();
     // Fixed for the run, so each device's certificate is made once (key generation is slow under
     // Mono) and copied into every test's data folder.
     private static readonly DeviceSettings mainSettings = new() { DisplayName = "主机", Role = ComputerRole.Main };
@@ -44,7 +42,7 @@ public sealed class NetworkTests : IDisposable
         Assert.Contains(main.Snapshot.Peers, p => p.Id == secondarySettings.DeviceId && p.Status == PeerStatus.Available);
 
         Assert.True(await main.ConnectAsync(secondarySettings.DeviceId));
-        await Until(() => main.RemoteTopology is not null);
+        await Loopback.Until(() => main.RemoteTopology is not null);
         Assert.Equal(topology.Version, main.RemoteTopology!.Version);
         // Both sides kept the pairing: the main pins the secondary's certificate.
         using (var cert = DeviceCredential.LoadOrCreate(Path.Combine(credentials, "secondary"), secondarySettings.DeviceId))
@@ -54,7 +52,7 @@ public sealed class NetworkTests : IDisposable
         Assert.True(main.TrySendInput(new(InputKind.Move, 100, 200), topology.Version));
         Assert.True(main.TrySendInput(new(InputKind.ButtonDown, Code: 1), topology.Version));
         Assert.True(main.TrySendInput(new(InputKind.ButtonUp, Code: 1), topology.Version));
-        await Until(() => Injected().Length == 3);
+        await Loopback.Until(() => Injected().Length == 3);
         Assert.Equal([InputKind.Move, InputKind.ButtonDown, InputKind.ButtonUp], Injected().Select(i => i.Kind));
         Assert.Equal((100, 200), (Injected()[0].X, Injected()[0].Y));
         var error = await Assert.ThrowsAsync<ArgumentException>(() => main.ConnectAddressAsync("300.1.1.1"));
@@ -63,7 +61,7 @@ public sealed class NetworkTests : IDisposable
         // A restarted main reconnects by itself from the saved binding, without Join.
         await main.DisposeAsync();
         await using LanNode restarted = await StartMainAsync();
-        await Until(() => restarted.RemoteTopology is not null, 20);
+        await Loopback.Until(() => restarted.RemoteTopology is not null, 20);
         Assert.Equal(PeerStatus.Connected, restarted.Snapshot.Peers.Single().Status);
 
         await restarted.DisconnectAsync();
@@ -124,7 +122,7 @@ public sealed class NetworkTests : IDisposable
         await PairAsync(main);
 
         Assert.True(main.TrySendInput(new(InputKind.Move, 5, 5), "old-version"));
-        await Until(() => !main.CanSendInput);
+        await Loopback.Until(() => !main.CanSendInput);
         Assert.Contains("显示器已变化", main.LastDiagnostic);
         Assert.Empty(Injected());
     }
@@ -149,13 +147,7 @@ public sealed class NetworkTests : IDisposable
         Assert.Equal(0, stream.Length);
     }
 
-    private NetworkOptions Options() => new()
-    {
-        Interfaces = () => [new LanInterface(IPAddress.Loopback, IPAddress.Loopback)],
-        DiscoveryPort = discoveryPort,
-        ControlPort = 0,
-        AllowLoopback = true
-    };
+    private NetworkOptions Options() => Loopback.Options(discoveryPort);
 
     private async Task<LanNode> StartSecondaryAsync()
     {
@@ -195,7 +187,7 @@ public sealed class NetworkTests : IDisposable
     {
         await main.RefreshAsync();
         Assert.True(await main.ConnectAsync(secondarySettings.DeviceId));
-        await Until(() => main.RemoteTopology is not null);
+        await Loopback.Until(() => main.RemoteTopology is not null);
     }
 
     private SharedInput[] Injected()
@@ -203,15 +195,4 @@ public sealed class NetworkTests : IDisposable
         lock (injected) return [.. injected];
     }
 
-    private static async Task Until(Func<bool> condition, int seconds = 10)
-    {
-        for (int i = 0; i < seconds * 20 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
-    private static int FreeUdpPort()
-    {
-        using UdpClient probe = new(new IPEndPoint(IPAddress.Loopback, 0));
-        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
-    }
 }
