@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
 using LanMouse.App;
 using LanMouse.Core;
 using LanMouse.Network;
@@ -38,20 +37,16 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
         public async Task InitializeAsync()
         {
             Secondary = new(new() { DeviceId = Remote.DeviceId, DisplayName = "副电脑", Role = ComputerRole.Secondary },
-                Path.Combine(root, "secondary"), new()
+                Path.Combine(root, "secondary"), Loopback.Options(0) with
                 {
                     TopologyProvider = _ => Remote,
                     InputReceiver = new InputStateTracker(Injected.Enqueue, () => Remote, _ => false),
-                    Interfaces = () => [new LanInterface(IPAddress.Loopback, IPAddress.Loopback)],
-                    DiscoveryPort = 0,
-                    ControlPort = 0,
-                    AllowLoopback = true,
                 });
             await Secondary.StartAsync();
             Main = new(new() { DeviceId = Local.DeviceId, DisplayName = "主电脑", Role = ComputerRole.Main },
                 Path.Combine(root, "main"), new() { Interfaces = () => [], AllowLoopback = true, ControlPort = 0 });
             Assert.True(await Main.ConnectAddressAsync("127.0.0.1:" + Secondary.ListeningPort));
-            await Until(() => Main.RemoteTopology is not null);
+            await Loopback.Until(() => Main.RemoteTopology is not null);
         }
 
         public async Task DisposeAsync()
@@ -83,12 +78,6 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
 
     private static void Press(params string[] lines) => File.AppendAllLines(Feed, lines);
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 200 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
-
     private string[] Received() => injected.Select(e => $"{e.Kind} {e.X} {e.Y} {e.Code} {e.ScreenId}").ToArray();
 
     // Right edge → the secondary's left edge at the same height, 8 pixels in; moves, a click and
@@ -98,11 +87,11 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
     public async Task CrossingDrivesTheSecondaryAndTheWayBackReturnsTheCursor()
     {
         Press("move 2000 0");
-        await Until(() => engine.ControllingRemote);
+        await Loopback.Until(() => engine.ControllingRemote);
         Assert.StartsWith("正在控制副电脑", status.Last());
         Press("move 30 5", "down 1", "up 1", "keydown 0x41 0x1e", "keyup 0x41 0x1e", "move -3000 0");
-        await Until(() => !engine.ControllingRemote);
-        await Until(() => injected.Count == 6);
+        await Loopback.Until(() => !engine.ControllingRemote);
+        await Loopback.Until(() => injected.Count == 6);
         Assert.Equal(new[]
         {
             "ScreenEnter 8 500 0 R", "Move 38 505 0 R", "ButtonDown 0 0 1 ", "ButtonUp 0 0 1 ",
@@ -120,7 +109,7 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
     public async Task HotkeyReturnsControlAndReleasesTheSecondary()
     {
         Press("move 2000 0", "keydown 0xA2", "keydown 0xA4", "keydown 0x1B");
-        await Until(() => injected.Count == 5);
+        await Loopback.Until(() => injected.Count == 5);
         Assert.False(engine.ControllingRemote);
         // The main's own key state never saw the Ctrl the secondary got.
         Assert.False(NativeInput.AlreadyPressed(new(InputKind.KeyDown, Code: 0xA2)));
@@ -139,10 +128,10 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
     public async Task StoppingWhileControllingReleasesWhatTheSecondaryHolds()
     {
         Press("move 2000 0", "keydown 0x41 0x1e", "down 1");
-        await Until(() => injected.Count == 3);
+        await Loopback.Until(() => injected.Count == 3);
         engine.Dispose();
         await engine.Stopped;
-        await Until(() => injected.Count == 5);
+        await Loopback.Until(() => injected.Count == 5);
         Assert.Equal(new[] { "KeyUp 0 0 65 ", "ButtonUp 0 0 1 " }, Received().Skip(3));
         Assert.False(engine.ControllingRemote);
     }

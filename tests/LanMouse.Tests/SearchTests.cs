@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
 using LanMouse.App;
 using LanMouse.Core;
 using LanMouse.Network;
@@ -65,13 +64,9 @@ public sealed class SearchTests : IDisposable
         var remote = DisplayTopology.Create(Guid.NewGuid(), [new DisplayInfo("R", "R", new PixelRect(0, 0, 800, 600), 96, 96, true)]);
         await using var secondary = new LanNode(
             new() { DeviceId = remote.DeviceId, DisplayName = "副电脑", Role = ComputerRole.Secondary },
-            Path.Combine(root, "secondary"), new()
+            Path.Combine(root, "secondary"), Loopback.Options(0) with
             {
                 TopologyProvider = _ => remote,
-                Interfaces = () => [new LanInterface(IPAddress.Loopback, IPAddress.Loopback)],
-                DiscoveryPort = 0,
-                ControlPort = 0,
-                AllowLoopback = true,
                 // As the tray wires them; the reveal records instead of opening Explorer.
                 SearchFiles = finder.SearchAsync,
                 RevealFile = path => { revealed.Enqueue(path); return File.Exists(path); },
