@@ -24,12 +24,13 @@ internal sealed class FileTransferNotice : ThemedForm
     /// </summary>
     private bool dismissed;
     private bool disposing;
-    private int renderQueued;
+    private readonly FileTransferForm.LatestRender latest;
 
     internal FileTransferNotice(FileClipboardStore store, Action openFiles)
     {
         this.store = store;
         this.openFiles = openFiles;
+        latest = new(this, Render);
         Text = "文件复制与粘贴";
         Name = "FileTransferNotice";
         Font = new Font("Microsoft YaHei UI", 9.5f);
@@ -70,22 +71,7 @@ internal sealed class FileTransferNotice : ThemedForm
     /// </summary>
     protected override bool ShowWithoutActivation => true;
 
-    private void StatusChanged(FileTransferStatus value)
-    {
-        if (IsDisposed || !IsHandleCreated || Interlocked.Exchange(ref renderQueued, 1) == 1) return;
-        try
-        {
-            BeginInvoke(new Action(() =>
-            {
-                Volatile.Write(ref renderQueued, 0);
-                if (!IsDisposed) Render();
-            }));
-        }
-        catch (InvalidOperationException)
-        {
-            Volatile.Write(ref renderQueued, 0);
-        }
-    }
+    private void StatusChanged(FileTransferStatus value) => latest.Post();
 
     private void Render()
     {
