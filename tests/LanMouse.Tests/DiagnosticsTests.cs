@@ -28,9 +28,11 @@ public sealed class DiagnosticsTests : IDisposable
         var target = Path.Combine(directory, "export.zip");
         File.WriteAllText(target, "older export");
 
+        // Awaited before any control exists: creating one installs Windows Forms' synchronization
+        // context on this thread, and a continuation posted there would wait for a message loop.
+        await log.DisposeAsync();
         using (var form = new DiagnosticsForm(log, () => new DiagnosticSnapshot(settings, network, topology, null, null)))
             form.WriteZip(target);
-        await log.DisposeAsync();
 
         using var zip = ZipFile.OpenRead(target);
         Assert.Equal(new[] { "activation-error.txt", "events.jsonl", "snapshot.json" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
