@@ -3,13 +3,16 @@
  * liblanmouse-standin.so with user32.c and mapped by the dllmap in LanMouse.App.exe.config.
  * Windows keeps the real calls. It stands in for the devices, not for the program:
  *
- * - The physical mouse and keyboard are the file named by LANMOUSE_INPUT_FEED. A thread that
- *   installed low-level hooks (SetWindowsHookExW 13/14) gets, inside its GetMessageW, one hook
- *   call per line appended to that file after the first hook was installed (lines already there
- *   are old input). Lines:  move DX DY | down B | up B | wheel D | hwheel D | keydown VK [SCAN [EXT]]
+ * - The physical mouse and keyboard are the file named by LANMOUSE_INPUT_FEED. Each line appended
+ *   to it after the library was loaded (or, where the variable was set later, after the first hook
+ *   was installed; lines already there are old input) is the person's input when it is appended.
+ *   A thread that installed low-level hooks (SetWindowsHookExW 13/14) gets, inside its GetMessageW,
+ *   one hook call per line; while no hook is installed, the line is applied at once and not kept
+ *   for a later hook. Lines:  move DX DY | down B | up B | wheel D | hwheel D | keydown VK [SCAN [EXT]]
  *   | keyup VK [SCAN [EXT]]   (B: 1 left, 2 right, 3 middle, 4/5 X buttons; numbers in C syntax,
  *   so 0x41 works). As on Windows, an event the hook swallows (returns non-zero) does not move
- *   the cursor or change the key state; a move is clipped to the screen.
+ *   the cursor or change the key state; a move is clipped to the screen. Every line, and every
+ *   injected event, is the last input that GetLastInputInfo reports.
  * - The other computer's devices are the file named by LANMOUSE_INPUT_INJECTED: SendInput appends
  *   one line per injected event in the same words (an absolute move is "moveto X Y" in pixels).
  *   Without that file SendInput refuses (returns 0, last error 5), as Windows does when blocked.
@@ -49,10 +52,12 @@ static FILE *feed, *injected;
 static char line[256];
 static size_t used;
 
+/* Mono's Environment.TickCount reads the coarse clock, so a stamp from the precise one could run a
+ * few ms ahead of it and make recent input look 49 days old; Windows stamps both from one clock. */
 static uint32_t ticks(void)
 {
     struct timespec now;
-    clock_gettime(CLOCK_MONOTONIC, &now);
+    clock_gettime(CLOCK_MONOTONIC_COARSE, &now);
     return (uint32_t)(now.tv_sec * 1000 + now.tv_nsec / 1000000);
 }
 
@@ -105,6 +110,8 @@ static const int buttonKey[6] = {0, 0x01, 0x02, 0x04, 0x05, 0x06};
 
 static void *hookHandle(int kind) { return (void *)(intptr_t)(kind + 1); }
 
+static void watch(void);
+
 void *SetWindowsHookExW(int kind, HOOKPROC proc, void *module, uint32_t thread)
 {
     (void)module; (void)thread;
@@ -114,8 +121,7 @@ void *SetWindowsHookExW(int kind, HOOKPROC proc, void *module, uint32_t thread)
         hooks[kind - 13] = proc;
         hookThread[kind - 13] = self();
         handle = hookHandle(kind);
-        const char *path = getenv("LANMOUSE_INPUT_FEED");
-        if (!feed && path && (feed = fopen(path, "a+")) != NULL) fseek(feed, 0, SEEK_END);
+        watch();
     }
     pthread_mutex_unlock(&lock);
     if (!handle) errno = 87;
@@ -191,6 +197,50 @@ static void physical(char *text)
     }
 }
 
+/* Takes what was appended to the feed (lock held); 1 when a whole line came, copied to text. */
+static int nextLine(char *text)
+{
+    if (!feed) return 0;
+    for (int ch; (ch = fgetc(feed)) != EOF;) {
+        if (ch == '\n') { line[used] = 0; memcpy(text, line, used + 1); used = 0; return 1; }
+        if (used < sizeof line - 1) line[used++] = (char)ch;
+    }
+    clearerr(feed);
+    return 0;
+}
+
+/* While no hook is installed, the system takes the person's input itself. */
+static void *unhooked(void *unused)
+{
+    (void)unused;
+    for (;;) {
+        char text[sizeof line];
+        pthread_mutex_lock(&lock);
+        int complete = !hooks[0] && !hooks[1] && nextLine(text);
+        pthread_mutex_unlock(&lock);
+        if (complete) { if (text[0] != '#') physical(text); }
+        else usleep(5000);
+    }
+    return NULL;
+}
+
+/* Opens the feed once, at its end, with the thread that reads it while unhooked (lock held). */
+static void watch(void)
+{
+    const char *path = getenv("LANMOUSE_INPUT_FEED");
+    pthread_t thread;
+    if (feed || !path || !(feed = fopen(path, "a+"))) return;
+    fseek(feed, 0, SEEK_END);
+    if (!pthread_create(&thread, NULL, unhooked, NULL)) pthread_detach(thread);
+}
+
+__attribute__((constructor)) static void loaded(void)
+{
+    pthread_mutex_lock(&lock);
+    watch();
+    pthread_mutex_unlock(&lock);
+}
+
 /* Low-level hooks run inside the installing thread's GetMessage, which returns 0 on WM_QUIT. */
 int GetMessageW(MSG *msg, void *hwnd, uint32_t min, uint32_t max)
 {
@@ -206,14 +256,11 @@ int GetMessageW(MSG *msg, void *hwnd, uint32_t min, uint32_t max)
                 msg->message = 0x12;
                 return 0;
             }
-        int ch = feed && (hookThread[0] == me || hookThread[1] == me) ? fgetc(feed) : EOF;
-        if (ch == EOF && feed) clearerr(feed);
-        if (ch != EOF && ch != '\n' && used < sizeof line - 1) line[used++] = (char)ch;
-        int complete = ch == '\n';
-        if (complete) { line[used] = 0; used = 0; }
+        char text[sizeof line];
+        int complete = (hookThread[0] == me || hookThread[1] == me) && nextLine(text);
         pthread_mutex_unlock(&lock);
-        if (complete) { if (line[0] != '#') physical(line); }
-        else if (ch == EOF) usleep(5000);
+        if (complete) { if (text[0] != '#') physical(text); }
+        else usleep(5000);
     }
 }
 

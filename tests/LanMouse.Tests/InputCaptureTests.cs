@@ -13,7 +13,8 @@ namespace LanMouse.Tests;
 /// </summary>
 public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixture<InputCaptureTests.Pair>, IAsyncLifetime
 {
-    // The stand-in opens the feed once per process, at the first hook.
+    // The stand-in opens the feed once per process: at load, or at the first hook when the
+    // variable is set later.
     private static readonly string Feed = Path.Combine(Path.GetTempPath(), "lanmouse-feed-" + Guid.NewGuid().ToString("N"));
     private readonly ConcurrentQueue<string> status = new();
     private InputCaptureEngine engine = null!;

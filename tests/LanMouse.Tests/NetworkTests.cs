@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
 using LanMouse.Core;
 using LanMouse.Network;
 using Xunit;
@@ -125,6 +127,33 @@ public sealed class NetworkTests : IDisposable
         await Loopback.Until(() => !main.CanSendInput);
         Assert.Contains("显示器已变化", main.LastDiagnostic);
         Assert.Empty(Injected());
+    }
+
+    // The person is at the main and its saved secondary does not answer: the MAC that secondary
+    // reported goes out as a magic packet to the interface's broadcast address, port 9. An idle
+    // main sends none.
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task ActiveMainWakesItsOfflineSecondary(bool active)
+    {
+        string directory = DataDirectory("main", mainSettings);
+        BindingStore saved = new(directory);
+        saved.SavePeer(new(secondarySettings.DeviceId, "副机", ["127.0.0.1"], 1, new string('0', 64)) { MacAddresses = ["0A1B2C3D4E5F"] });
+        saved.Select(secondarySettings.DeviceId);
+        IPAddress broadcast = IPAddress.Parse("127.255.255.255");
+        using UdpClient listener = new(new IPEndPoint(broadcast, 9));
+        await using LanNode main = new(mainSettings, directory, Options() with
+        {
+            Interfaces = () => [new LanInterface(IPAddress.Loopback, broadcast)],
+            MainIsActive = () => active
+        });
+        await main.StartAsync();
+
+        Task<UdpReceiveResult> packet = listener.ReceiveAsync();
+        Assert.Equal(active, await Task.WhenAny(packet, Task.Delay(5000)) == packet);
+        if (active)
+            Assert.Equal([.. Enumerable.Repeat((byte)0xFF, 6), .. Enumerable.Repeat(new byte[] { 0x0A, 0x1B, 0x2C, 0x3D, 0x4E, 0x5F }, 16).SelectMany(b => b)], (await packet).Buffer);
     }
 
     [Theory]
