@@ -7,7 +7,7 @@ internal enum MainPage { Search, Devices, Layout, Files, Settings, Ai, Diagnosti
 /// pause button. The tray builds each page and hands it over through ShowPage; closing the window
 /// only hides it unless AllowExit is set.
 /// </summary>
-internal sealed class MainWindow : ThemedForm
+internal sealed class MainWindow : TrayWindow
 {
     private static readonly (MainPage Page, string Text)[] Pages =
     [
@@ -55,7 +55,6 @@ internal sealed class MainWindow : ThemedForm
 
     internal Control ContentHost => contentHost;
     internal MainPage CurrentPage { get; private set; } = MainPage.Search;
-    internal bool AllowExit { get; set; }
 
     /// <summary>Shows the page's control in the host (adding it if the tray has not embedded it) and hides the others.</summary>
     internal void ShowPage(MainPage page, Control content)
@@ -96,18 +95,6 @@ internal sealed class MainWindow : ThemedForm
         base.OnLoad(e);
         // Theming in OnLoad resets every button's fill, so the current page is marked again.
         Highlight();
-    }
-
-    protected override void OnFormClosing(FormClosingEventArgs e)
-    {
-        // The program lives in the tray: the person's close hides the window, while exit and
-        // Windows shutting down really close it.
-        if (!AllowExit && e.CloseReason == CloseReason.UserClosing)
-        {
-            e.Cancel = true;
-            Hide();
-        }
-        base.OnFormClosing(e);
     }
 
     private void Highlight()

@@ -8,7 +8,7 @@ namespace LanMouse.App;
 /// Saving only proposes the settings (SettingsSaved); the tray stores them and answers with
 /// ShowSaved or ShowError.
 /// </summary>
-internal sealed class SettingsForm : ThemedForm
+internal sealed class SettingsForm : TrayWindow
 {
     private readonly Label heading = new() { Name = "SettingsHeading", AutoSize = true, Font = new Font("Microsoft YaHei UI", 15f, FontStyle.Bold), Margin = new Padding(0, 0, 0, 8) };
     private readonly Label notice = new() { Name = "SettingsNotice", AutoSize = true, MaximumSize = new Size(520, 0), ForeColor = Color.DarkOrange, Margin = new Padding(0, 0, 0, 8) };
@@ -53,8 +53,6 @@ internal sealed class SettingsForm : ThemedForm
 
     internal event Action<DeviceSettings>? SettingsSaved;
 
-    internal bool AllowExit { get; set; }
-
     /// <summary>The settings as the fields show them now, unchecked (the name may still be invalid).</summary>
     internal DeviceSettings Draft => loaded with
     {
@@ -90,17 +88,6 @@ internal sealed class SettingsForm : ThemedForm
     internal void ShowSaved() => SetStatus("设置已保存。", AppTheme.Accent);
 
     internal void ShowError(string message) => SetStatus(message, AppTheme.Error);
-
-    protected override void OnFormClosing(FormClosingEventArgs e)
-    {
-        // Closing the wizard leaves the program in the tray, ready to open it again.
-        if (!AllowExit && e.CloseReason == CloseReason.UserClosing)
-        {
-            e.Cancel = true;
-            Hide();
-        }
-        base.OnFormClosing(e);
-    }
 
     private void Save()
     {

@@ -4,7 +4,7 @@ namespace LanMouse.App;
 /// The About/update page. It only raises requests; the tray runs them against AppUpdater and the
 /// restart gate and feeds back each state through Render.
 /// </summary>
-internal sealed class UpdateForm : ThemedForm
+internal sealed class UpdateForm : TrayWindow
 {
     private readonly Label status = new() { Dock = DockStyle.Fill, Name = "UpdateStatus" };
     private readonly ThemedProgressBar progress = new() { Dock = DockStyle.Fill, Name = "UpdateProgress", Maximum = 100, Visible = false, AccessibleName = "更新下载进度" };
@@ -13,8 +13,6 @@ internal sealed class UpdateForm : ThemedForm
 
     internal event Action? CheckRequested, DownloadRequested, RestartRequested, CancelWaitRequested, LaterRequested;
     internal event Action<bool>? BetaChanged;
-
-    internal bool AllowExit { get; set; }
 
     /// <param name="channel">The channel in force, which sets the beta switch.</param>
     /// <param name="showChannelSwitch">Whether the beta switch shows from the start.</param>
@@ -82,16 +80,6 @@ internal sealed class UpdateForm : ThemedForm
         restart.Visible = !waiting && state.Stage == UpdateStage.Ready;
         cancelWait.Visible = waiting;
         later.Visible = !waiting && state.Stage is UpdateStage.Available or UpdateStage.Ready;
-    }
-
-    protected override void OnFormClosing(FormClosingEventArgs e)
-    {
-        if (!AllowExit && e.CloseReason == CloseReason.UserClosing)
-        {
-            e.Cancel = true;
-            Hide();
-        }
-        base.OnFormClosing(e);
     }
 
     private static ThemedButton Button(string text, string name, Action action)
