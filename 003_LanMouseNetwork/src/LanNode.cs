@@ -621,8 +621,9 @@ public sealed partial class LanNode : IAsyncDisposable
                 }, handshake.Token);
                 return;
             }
+            // The claimed device id must be the one the certificate names.
             if (hello.Kind is not ("Hello" or "Files" or "Search" or "Reveal") || hello.Version != 1 ||
-                hello.DeviceId == Guid.Empty || hello.SessionId == Guid.Empty)
+                !DeviceCredential.Matches(stream.RemoteCertificate, hello.DeviceId) || hello.SessionId == Guid.Empty)
                 throw new InvalidDataException("副电脑请求身份无效。");
             // File and utility requests must carry the current server session id. They are checked
             // in their handlers, not here.
@@ -639,7 +640,7 @@ public sealed partial class LanNode : IAsyncDisposable
                 return;
             }
             // Only the bound main's device id counts as an existing binding; any other device must
-            // ask to join.
+            // ask to join. A hello under that id, joining or not, must carry the pinned certificate.
             PeerBinding? binding = bindings.Snapshot.Main is { } main && main.DeviceId == hello.DeviceId ? main : null;
             bool announcedUnbinding = false;
             if (binding is null)
@@ -648,7 +649,7 @@ public sealed partial class LanNode : IAsyncDisposable
                 // This binding is built only for the reply and is not saved here.
                 binding = new(hello.DeviceId, hello.Name, endpoint.Address, endpoint.Port, DeviceCredential.Fingerprint(stream.RemoteCertificate));
             }
-            else if (!hello.Join && binding.Fingerprint != DeviceCredential.Fingerprint(stream.RemoteCertificate))
+            else if (binding.Fingerprint != DeviceCredential.Fingerprint(stream.RemoteCertificate))
             {
                 // A "-" pairing code on a mismatched credential is how a main announces it has
                 // unbound, so it gets the Rebind code instead of a plain refusal.

@@ -100,6 +100,25 @@ public sealed class NetworkTests : IDisposable
         Assert.Equal(mainSettings.DeviceId, secondaryAgain.Binding.Main?.DeviceId);
     }
 
+    // Another computer that names the bound main's id, with its own certificate, asks to join.
+    [Fact]
+    public async Task JoinUnderTheBoundMainsIdWithAnotherCertificateIsRefused()
+    {
+        LanNode secondary = await StartSecondaryAsync();
+        LanNode main = await StartMainAsync(connectsItself: false);
+        await PairAsync(main);
+        string pinned = secondary.Binding.Main!.Fingerprint;
+        await main.DisposeAsync();
+        await secondary.DisposeAsync();
+
+        await using LanNode secondaryAgain = await StartSecondaryAsync();
+        await using LanNode other = new(mainSettings, DataDirectory("other-main", mainSettings), Options());
+        await other.RefreshAsync();
+        Assert.False(await other.ConnectAsync(secondarySettings.DeviceId));
+        Assert.Contains("身份已变化", other.Snapshot.Peers.Single().Detail);
+        Assert.Equal(pinned, secondaryAgain.Binding.Main!.Fingerprint);
+    }
+
     [Fact]
     public async Task SecondMainIsBusyWhileTheFirstHoldsTheSession()
     {
