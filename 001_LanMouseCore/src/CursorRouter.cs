@@ -74,7 +74,9 @@ public sealed class CursorRouter
             if (t > 1) { x += vx; y += vy; break; }
             int edge = toRight <= toBottom ? (vx > 0 ? 0 : 1) : (vy > 0 ? 2 : 3);
             x += vx * t; y += vy * t;
-            var n = Neighbor(current, edge, edge < 2 ? y : x); if (n == null) break;
+            var n = Neighbor(current, edge, edge < 2 ? y : x);
+            // A wall stops only the crossing axis; the rest of the move slides along the edge.
+            if (n == null) { vx = edge < 2 ? 0 : vx * (1 - t); vy = edge < 2 ? vy * (1 - t) : 0; continue; }
             // Screens of the same device are entered 1 pixel in, another device 8 pixels in.
             var s = current; var inset = n.Device == s.Device ? 1 : 8;
             current = n;

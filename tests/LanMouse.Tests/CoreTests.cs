@@ -38,6 +38,9 @@ public sealed class CoreTests : IDisposable
         var back = router.MoveRemote(-200, 0);
         Assert.Equal(LocalId, back.DeviceId);
         Assert.Equal(1920 - 1 - 8, back.X);
+        // Against the remote's right wall, which has no neighbour, the move keeps its vertical part.
+        router.TryLeaveLocal(1925, 500, 10, 0);
+        Assert.Equal(new RoutedCursor(RemoteId, "R1", 1279, 540), router.MoveRemote(2544, 40));
     }
 
     [Theory]
