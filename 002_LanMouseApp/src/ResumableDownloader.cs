@@ -63,6 +63,9 @@ internal sealed class ResumableDownloader : IFileDownloader, IDisposable
     public static bool Transient(Exception e) => e switch
     {
         HttpRequestException { StatusCode: { } c } => (int)c >= 500 || c is HttpStatusCode.RequestTimeout or Net48Shims.TooManyRequests,
+        // No status but an inner cause: the request failed while being sent (refused, reset),
+        // which is a connection drop; EnsureSuccessStatusCode's error has no inner cause.
+        HttpRequestException { InnerException: not null } => true,
         IOException or TimeoutException or OperationCanceledException => true,
         _ => false,
     };

@@ -71,9 +71,9 @@ internal sealed class StartupRegistration(string executable,
         get
         {
             using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryPath);
-            // Counts as enabled only when the stored command matches exactly; a missing key or a
-            // different path reads as disabled.
-            return key?.GetValue(ValueName) as string == Command;
+            // Counts as enabled only when the stored command matches, ignoring path casing as
+            // Windows does; a missing key or a different path reads as disabled.
+            return IsCommand(key?.GetValue(ValueName));
         }
     }
     public void SetEnabled(bool enabled)
@@ -83,15 +83,16 @@ internal sealed class StartupRegistration(string executable,
         {
             var existing = key.GetValue(ValueName);
             // Refuses to overwrite an entry with the same name that points to another command.
-            if (existing is not null && existing as string != Command)
+            if (existing is not null && !IsCommand(existing))
                 throw new InvalidDataException("同名启动项属于其他命令，未覆盖。请检查启动设置。");
             key.SetValue(ValueName, Command, Microsoft.Win32.RegistryValueKind.String);
         }
-        else if (key.GetValue(ValueName) as string == Command)
+        else if (IsCommand(key.GetValue(ValueName)))
         {
             key.DeleteValue(ValueName, false);
         }
     }
+    private bool IsCommand(object? value) => string.Equals(value as string, Command, StringComparison.OrdinalIgnoreCase);
     /// <summary>Removes loaded account entries only when they use this installation's exact key.</summary>
     public static void RemoveForLoadedUsers(string executable)
     {
@@ -103,8 +104,8 @@ internal sealed class StartupRegistration(string executable,
         {
             using var key = Microsoft.Win32.Registry.Users.OpenSubKey(sid + @"\Software\Microsoft\Windows\CurrentVersion\Run", true);
             var startup = new StartupRegistration(executable);
-            // Deletes only an exact command match, leaving other users' different entries alone.
-            if (key?.GetValue(startup.ValueName) as string == startup.Command)
+            // Deletes only this command, path casing aside; other users' different entries stay.
+            if (startup.IsCommand(key?.GetValue(startup.ValueName)))
                 key.DeleteValue(startup.ValueName, false);
         }
     }

@@ -674,9 +674,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
         window.IdentifyRequested += () =>
         {
             DisplayEnumeration.Identify(current.DeviceId, current.DisplayName);
-            // connected was checked above to have a remote topology, so it is not null here even
-            // if the node has since changed.
-            connected!.IdentifyRemote();
+            // The node current at the press, as a restart since the page opened replaces it.
+            node?.IdentifyRemote();
         };
         window.Saved += savedLayout =>
         {

@@ -63,6 +63,17 @@ public sealed class UpdateTests : IDisposable
         Assert.False(File.Exists(target + ".part"));
     }
 
+    // A refused connection carries no status code; like a cut, it is retried.
+    [Fact]
+    public async Task RefusedConnectionIsRetried()
+    {
+        string target = Path.Combine(dir, "out.nupkg");
+        using var downloader = new ResumableDownloader(dir, null, new Tamper { RefuseFirst = true }, attempts: 2, backoff: _ => TimeSpan.Zero);
+        await downloader.DownloadFile(Url, target, null);
+        Assert.Equal(package, File.ReadAllBytes(target));
+        Assert.Equal(1, downloader.Retries);
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -162,9 +173,13 @@ public sealed class UpdateTests : IDisposable
     {
         public long? CutAfter { get; init; }
         public long? RangeFrom { get; init; }
+        public bool RefuseFirst { get; init; }
+        private int sent;
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
         {
+            // The first request goes to a port nothing listens on, so the connection is refused.
+            if (RefuseFirst && sent++ == 0) request.RequestUri = new UriBuilder(request.RequestUri!) { Port = ClosedPort() }.Uri;
             if (RangeFrom is { } from && request.Headers.Range is not null) request.Headers.Range = new RangeHeaderValue(from, null);
             var response = await base.SendAsync(request, token);
             if (CutAfter is not { } cut) return response;
@@ -175,6 +190,15 @@ public sealed class UpdateTests : IDisposable
             response.Content.Headers.ContentRange = headers.ContentRange;
             return response;
         }
+    }
+
+    private static int ClosedPort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
     }
 
     private sealed class CutStream(byte[] data, long cut) : MemoryStream(data)
