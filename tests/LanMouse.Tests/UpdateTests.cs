@@ -166,8 +166,9 @@ public sealed class UpdateTests : IDisposable
     }
 
     /// <summary>
-    /// Stands between the downloader and the feed: cuts the body of the first response (a broken
-    /// connection), or moves the start of a Range request so the 206 starts elsewhere.
+    /// Stands between the downloader and the feed: refuses the first connection, cuts the body of
+    /// the first response (a broken connection), or moves the start of a Range request so the 206
+    /// starts elsewhere.
     /// </summary>
     private sealed class Tamper() : DelegatingHandler(new HttpClientHandler())
     {
