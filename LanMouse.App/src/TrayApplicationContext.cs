@@ -743,12 +743,12 @@ internal sealed class TrayApplicationContext : ApplicationContext
                     TopologyProvider = _ => catalog!.Get(),
                     InputReceiver = receiver,
                     FileClipboard = fileClipboard,
-                    // A sleeping laptop (#35): while main controls us we describe
+                    // A sleeping laptop: while main controls us we describe
                     // our power state and watch the shared mouse, so it wakes us —
                     // or drops us once we are idle. No-ops without the capability.
                     MainIsActive = PeerPower.MainIsActive,
                     MainActivity = PeerIsActive,
-                    // For the peer to wake us next time (#35, item 2).
+                    // For the peer to wake us next time.
                     MacAddresses = WakeOnLan.LocalMacAddresses,
                     // Main searches this peer, streamed back under its flow control.
                     SearchFiles = fileFinder.SearchAsync,
@@ -830,7 +830,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     {
         if (exiting) return;
         // When a person is already using the main window, the settings page is
-        // shown inside it (#29) — see SettingsView. Opening the separate wizard
+        // shown inside it — see SettingsView. Opening the separate wizard
         // would put two settings windows on top of each other.
         if (settings is not null && !recovered && form is not { Visible: true })
         {
@@ -859,7 +859,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         form.Activate();
     }
 
-    /// The settings page inside the main window (#29). Reloaded on each visit, so
+    /// The settings page inside the main window. Reloaded on each visit, so
     /// it always shows what is in effect rather than a stale draft.
     private Control SettingsView()
     {
@@ -1040,7 +1040,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             return;
         }
         // Holding Ctrl while opening the update page shows the update channel
-        // switch (#43).
+        // switch.
         bool switching = manual && (Control.ModifierKeys & Keys.Control) != 0;
         if (manual)
         {
@@ -1160,7 +1160,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
     }
 
-    // First-run Windows Firewall remediation (#S11): one quiet offer after launch,
+    // First-run Windows Firewall remediation: one quiet offer after launch,
     // not repeated for this version once declined.
     private void OfferFirewall()
     {
