@@ -68,11 +68,11 @@ public sealed class CursorRouter
             var world = current.World;
             // A value of 2 means this axis does not reach an edge during the step, since real
             // fractions are at most 1.
-            double toRight = vx > 0 && x + vx >= world.Right ? (world.Right - x) / vx : vx < 0 && x + vx < world.X ? (world.X - x) / vx : 2;
-            double toBottom = vy > 0 && y + vy >= world.Bottom ? (world.Bottom - y) / vy : vy < 0 && y + vy < world.Y ? (world.Y - y) / vy : 2;
-            double t = Math.Min(toRight, toBottom);
+            double toXEdge = vx > 0 && x + vx >= world.Right ? (world.Right - x) / vx : vx < 0 && x + vx < world.X ? (world.X - x) / vx : 2;
+            double toYEdge = vy > 0 && y + vy >= world.Bottom ? (world.Bottom - y) / vy : vy < 0 && y + vy < world.Y ? (world.Y - y) / vy : 2;
+            double t = Math.Min(toXEdge, toYEdge);
             if (t > 1) { x += vx; y += vy; break; }
-            int edge = toRight <= toBottom ? (vx > 0 ? 0 : 1) : (vy > 0 ? 2 : 3);
+            int edge = toXEdge <= toYEdge ? (vx > 0 ? 0 : 1) : (vy > 0 ? 2 : 3);
             x += vx * t; y += vy * t;
             var n = Neighbor(current, edge, edge < 2 ? y : x);
             // A wall stops only the crossing axis; the rest of the move slides along the edge.

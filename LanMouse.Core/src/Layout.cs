@@ -10,7 +10,7 @@ public sealed record ScreenLayout(int Version, ScreenPlacement[] Screens)
     /// example, local right edges 1920 and 3840 with remote widths 1920 and 1280 give X = 3840 and
     /// 5760.
     /// </summary>
-    public static ScreenLayout Default(DisplayTopology local,DisplayTopology remote){int x=local.Displays.Select(p=>p.Bounds.Right).DefaultIfEmpty(0).Max();int ySaved=local.Displays.OrderByDescending(p=>p.Bounds.Right).FirstOrDefault()?.Bounds.Y??0;List<ScreenPlacement>a=local.Displays.Select(p=>new ScreenPlacement(local.DeviceId,p.Id,local.Version,p.Bounds.X,p.Bounds.Y)).ToList();foreach(var p in remote.Displays.OrderByDescending(p=>p.Primary).ThenBy(p=>p.Id,StringComparer.Ordinal)){a.Add(new ScreenPlacement(remote.DeviceId,p.Id,remote.Version,x,ySaved));x+=p.Bounds.Width;}return new(1,a.ToArray());}
+    public static ScreenLayout Default(DisplayTopology local,DisplayTopology remote){int x=local.Displays.Select(p=>p.Bounds.Right).DefaultIfEmpty(0).Max();int y=local.Displays.OrderByDescending(p=>p.Bounds.Right).FirstOrDefault()?.Bounds.Y??0;List<ScreenPlacement>placements=local.Displays.Select(p=>new ScreenPlacement(local.DeviceId,p.Id,local.Version,p.Bounds.X,p.Bounds.Y)).ToList();foreach(var p in remote.Displays.OrderByDescending(p=>p.Primary).ThenBy(p=>p.Id,StringComparer.Ordinal)){placements.Add(new ScreenPlacement(remote.DeviceId,p.Id,remote.Version,x,y));x+=p.Bounds.Width;}return new(1,placements.ToArray());}
 
     /// <summary>
     /// The layout needs exactly one placement per current display with no duplicate (DeviceId,
@@ -67,7 +67,7 @@ public sealed class LayoutStore(string directory)
         var recovery=LayoutRecovery.Recover(layout,local,remote,hashMatched?snapshot?.Local:null,hashMatched?snapshot?.Remote:null,memory);
         // Recovery is always saved with a notice, which stays pending until a later Save passes
         // clearNotice.
-        Save(recovery,local,remote,"屏幕或位置有变化，请重新排列并保存",false);
+        Save(recovery,local,remote,LayoutRecovery.RearrangeNotice,false);
         recovered=true;
         return recovery;
     }

@@ -272,10 +272,10 @@ public static class LayoutRecovery
         {
             // A display with no known place keeps its offset to another remote
             // display that is known; its own size in memory is not needed.
-            var displayIds = pending
+            var pendingDisplays = pending
                 .Select(k => (Key: k, Display: remote.Displays.Single(d => d.Id == k.Item2)))
                 .ToList();
-            foreach (var item in displayIds)
+            foreach (var item in pendingDisplays)
             {
                 // The anchor is the first placed remote display whose size memory knows. Without
                 // any kept remote display there is no anchor.
@@ -527,21 +527,21 @@ public static class LayoutRecovery
             return memory.Side;
         }
         var votes = new Dictionary<ComputerSide, int>();
-        foreach (var right in remote)
+        foreach (var remoteRect in remote)
         {
-            foreach (var left in local)
+            foreach (var localRect in local)
             {
-                if (!ScreenLayout.Touches(right, left))
+                if (!ScreenLayout.Touches(remoteRect, localRect))
                 {
                     continue;
                 }
                 ComputerSide? side = null;
                 // Each touching local/remote pair casts one vote. For example, a remote right edge
                 // equal to a local left edge means the remote is on the Left.
-                if (right.Right == left.X) side = ComputerSide.Left;
-                else if (right.X == left.Right) side = ComputerSide.Right;
-                else if (right.Bottom == left.Y) side = ComputerSide.Top;
-                else if (right.Y == left.Bottom) side = ComputerSide.Bottom;
+                if (remoteRect.Right == localRect.X) side = ComputerSide.Left;
+                else if (remoteRect.X == localRect.Right) side = ComputerSide.Right;
+                else if (remoteRect.Bottom == localRect.Y) side = ComputerSide.Top;
+                else if (remoteRect.Y == localRect.Bottom) side = ComputerSide.Bottom;
                 if (!side.HasValue)
                 {
                     continue;
@@ -556,10 +556,10 @@ public static class LayoutRecovery
         }
         // With no touching pair, the centres of the two bounding boxes are compared. When the
         // horizontal and vertical distances are equal, the horizontal direction wins.
-        var box1 = Box(local);
-        var box2 = Box(remote);
-        var dx = box2.X + box2.Width / 2.0 - (box1.X + box1.Width / 2.0);
-        var dy = box2.Y + box2.Height / 2.0 - (box1.Y + box1.Height / 2.0);
+        var localBox = Box(local);
+        var remoteBox = Box(remote);
+        var dx = remoteBox.X + remoteBox.Width / 2.0 - (localBox.X + localBox.Width / 2.0);
+        var dy = remoteBox.Y + remoteBox.Height / 2.0 - (localBox.Y + localBox.Height / 2.0);
         return Math.Abs(dx) >= Math.Abs(dy) ? (dx < 0 ? ComputerSide.Left : ComputerSide.Right)
             : (dy < 0 ? ComputerSide.Top : ComputerSide.Bottom);
     }

@@ -6,7 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace LanMouse.Network;
 
-// net48 stand-ins for the newer BCL members LanNode's lines call and Polyfill lacks. Each maps
+// net48 stand-ins for the newer BCL members this project calls and Polyfill lacks. Each maps
 // onto the net48 call; cancellation closes the socket or stream, the only way net48 can stop them.
 
 internal sealed class SslClientAuthenticationOptions
