@@ -15,7 +15,7 @@ internal static class Program
         Application.SetCompatibleTextRenderingDefault(false);
         var store = new SettingsStore(ProductIdentity.DefaultDataDirectory);
         // One copy per data folder, which is per user: a second start brings the first forward.
-        string pipe = "LanMousePlus-" + StartupRegistration.InstallationKey(Path.Combine(store.DirectoryPath, "settings.json"));
+        string pipe = "LanMousePlus-" + StartupRegistration.InstallationKey(store.FilePath);
         if (SignalRunningCopy(pipe, 300)) return 0;
         // The pipe answers only once the first copy is up; the mutex also catches two starts at
         // the same moment on Windows (Mono keeps named mutexes inside one process).

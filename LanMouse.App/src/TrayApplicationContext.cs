@@ -23,7 +23,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private readonly ToolStripMenuItem pauseItem;
     private DiagnosticsForm? diagnosticsWindow;
     private DeviceSettings? settings;
-    private SettingsForm? form;
+    private SettingsForm? setupWindow;
     private MainWindow? mainWindow;
     private SettingsForm? settingsPage;
     private AiSettingsForm? aiPage;
@@ -196,7 +196,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             // One-time Windows Firewall offer, a few seconds in, only if the
             // person has not left the settings form open (handled then, later).
             if (!firewallAsked && nativeCapture && settings is not null
-                && form is not { Visible: true } && now >= firewallAskAt)
+                && setupWindow is not { Visible: true } && now >= firewallAskAt)
                 OfferFirewall();
             // While a restart is deferred, each tick re-evaluates the busy reason; the gate
             // decides when idle has lasted long enough, and the page is re-rendered only when the
@@ -253,7 +253,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     internal UpdateForm? UpdateWindow => updateWindow;
     internal ToolStripMenuItem UpdateMenuItem => updateItem;
     internal AppUpdater Updater => updater;
-    internal SettingsForm? SetupWindow => form;
+    internal SettingsForm? SetupWindow => setupWindow;
 
     internal void TrayLeftClick() => ShowMain(MainPage.Search);
 
@@ -583,15 +583,15 @@ internal sealed class TrayApplicationContext : ApplicationContext
                 {
                     DeviceId = settings.DeviceId,
                     TopologyVersion = local.Version,
-                    Reason = "屏幕或位置有变化，请重新排列并保存",
+                    Reason = LayoutRecovery.RearrangeNotice,
                 });
-                SetSharingStatus("屏幕或位置有变化，请重新排列并保存");
+                SetSharingStatus(LayoutRecovery.RearrangeNotice);
                 ShowMain(MainPage.Layout);
             }
             // Validation errors surface as InvalidDataException and fall into the catch below,
             // leaving sharing off with the message shown.
             layout.Validate(local, remote);
-            // 27u is passed through unchanged to the engine.
+            // 27u is the Esc key code: Ctrl+Alt+Esc hands control back to this computer.
             var engine = new InputCaptureEngine(currentNode, catalog!, layout, remote, 27u);
             capture = engine;
             captureLocalVersion = local.Version;
@@ -637,8 +637,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         }
         if (catalog is null)
             return new PagePlaceholder("LayoutUnavailable", "屏幕位置", "当前是测试或隔离运行，没有读取屏幕信息。");
-        var connected = node;
-        var remote = connected?.RemoteTopology;
+        var remote = node?.RemoteTopology;
         if (remote is null || remote.Displays.Length == 0)
             return new PagePlaceholder("LayoutWaiting", "屏幕位置",
                 "请先在“设备与连接”里连接副电脑（两端使用相同版本），连上后这里会显示两台电脑的所有屏幕，拖动排好位置后保存。",
@@ -646,21 +645,21 @@ internal sealed class TrayApplicationContext : ApplicationContext
         var local = catalog.Get();
         if (local.Displays.Length == 0)
             return new PagePlaceholder("LayoutLocalMissing", "屏幕位置", "本机屏幕信息暂时读不到，已保留原布局。请确认显示器已接通后稍后再打开这一页。");
-        var store = new LayoutStore(this.store.DirectoryPath);
+        var layoutStore = new LayoutStore(this.store.DirectoryPath);
         ScreenLayout? layout = null;
         string? notice = null;
         try
         {
-            // relaxed is true when the stored layout had to be adapted; the store's own notice
+            // adjusted is true when the stored layout had to be adapted; the store's own notice
             // takes precedence over the generic text.
-            layout = store.LoadCompatible(local, remote, out bool relaxed);
-            notice = store.AdjustmentNotice() ?? (relaxed ? "屏幕或位置有变化，请重新排列并保存" : null);
+            layout = layoutStore.LoadCompatible(local, remote, out bool adjusted);
+            notice = layoutStore.AdjustmentNotice() ?? (adjusted ? LayoutRecovery.RearrangeNotice : null);
         }
         catch (Exception error) when (error is IOException or InvalidDataException or System.Text.Json.JsonException)
         {
             // Fall back to the main's own remembered arrangement when it still loads.
-            try { layout = store.Load(); } catch (Exception error2) when (error2 is IOException or System.Text.Json.JsonException) { layout = null; }
-            notice = "屏幕或位置有变化，请重新排列并保存";
+            try { layout = layoutStore.Load(); } catch (Exception error2) when (error2 is IOException or System.Text.Json.JsonException) { layout = null; }
+            notice = LayoutRecovery.RearrangeNotice;
             diagnostics.Record(new("layout", "load-failed")
             {
                 DeviceId = current.DeviceId,
@@ -832,31 +831,31 @@ internal sealed class TrayApplicationContext : ApplicationContext
         // When a person is already using the main window, the settings page is
         // shown inside it — see SettingsView. Opening the separate wizard
         // would put two settings windows on top of each other.
-        if (settings is not null && !recovered && form is not { Visible: true })
+        if (settings is not null && !recovered && setupWindow is not { Visible: true })
         {
             ShowMain(MainPage.Settings);
             return;
         }
-        if (form is null || form.IsDisposed)
+        if (setupWindow is null || setupWindow.IsDisposed)
         {
-            form = new((settings ?? InstallationDefaults.Create()) with { StartWithWindows = startup.Enabled }, settings is null, recovered);
+            setupWindow = new((settings ?? InstallationDefaults.Create()) with { StartWithWindows = startup.Enabled }, settings is null, recovered);
             // Capture the exact window that owns these handlers. The setup
             // wizard and settings page are separate instances; a save must
             // never retarget/close the other one.
-            var wizard = form;
+            var wizard = setupWindow;
             // The handler captures its own wizard instance, so a later replacement of the field
             // never redirects a save.
             wizard.SettingsSaved += proposed => SaveSettings(wizard, proposed);
         }
-        else if (!form.Visible)
+        else if (!setupWindow.Visible)
         {
             // Reloaded only when hidden, so an open wizard keeps its unsaved edits.
-            form.LoadSettings((settings ?? form.Draft) with { StartWithWindows = startup.Enabled }, isInitialSetup: settings is null);
+            setupWindow.LoadSettings((settings ?? setupWindow.Draft) with { StartWithWindows = startup.Enabled }, isInitialSetup: settings is null);
         }
-        form.Show();
-        if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
-        form.BringToFront();
-        form.Activate();
+        setupWindow.Show();
+        if (setupWindow.WindowState == FormWindowState.Minimized) setupWindow.WindowState = FormWindowState.Normal;
+        setupWindow.BringToFront();
+        setupWindow.Activate();
     }
 
     /// The settings page inside the main window. Reloaded on each visit, so
@@ -886,7 +885,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             dispatcher.BeginInvoke(() =>
             {
-                if (settings is not null && form is not { Visible: true })
+                if (settings is not null && setupWindow is not { Visible: true })
                     ShowMain(MainPage.Search);
                 else ShowSettings();
             });
@@ -938,9 +937,9 @@ internal sealed class TrayApplicationContext : ApplicationContext
             if (searchWindow is not null) searchWindow.LocalName = proposed.DisplayName;
             // Every save rebuilds the node so role, name and pause changes take effect.
             RestartNetwork();
-            if (ReferenceEquals(source, form))
+            if (ReferenceEquals(source, setupWindow))
             {
-                form.Hide();
+                setupWindow.Hide();
                 if (enableNetwork) ShowMain(MainPage.Devices);
             }
             else
@@ -969,7 +968,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             store.Save(proposed);
             settings = proposed;
             UpdateTray();
-            form?.UpdateRuntimeState(settings.SharingPaused);
+            setupWindow?.UpdateRuntimeState(settings.SharingPaused);
             settingsPage?.UpdateRuntimeState(settings.SharingPaused);
             devices?.UpdateSettings(settings);
             // Shows an interim status at once and keeps the bound main and peer list until the
@@ -1129,12 +1128,12 @@ internal sealed class TrayApplicationContext : ApplicationContext
     // remote control session held, and no recent input from the main.
     internal string? UpdateBusyReason(long now)
     {
-        var phase = fileClipboard?.Status;
+        var transfer = fileClipboard?.Status;
         // Incoming transfers always defer the restart; an outgoing one only while a peer is
         // connected, since otherwise nothing is receiving it.
-        var busy = phase is { Busy: true, Phase: FileTransferPhase.Waiting or FileTransferPhase.Receiving }
+        var busy = transfer is { Busy: true, Phase: FileTransferPhase.Waiting or FileTransferPhase.Receiving }
             // Sending only holds the update back while the peer is connected.
-            || phase is { Busy: true, Phase: FileTransferPhase.Sending } && snapshot.ConnectedName is not null;
+            || transfer is { Busy: true, Phase: FileTransferPhase.Sending } && snapshot.ConnectedName is not null;
         if (busy) return "正在传输文件";
         if (capture?.ControllingRemote == true) return "正在控制另一台电脑";
         // On a secondary, input from the main within the last 5 s counts as being controlled.
@@ -1228,10 +1227,10 @@ internal sealed class TrayApplicationContext : ApplicationContext
         if (updateWindow is not null) updateWindow.AllowExit = true;
         StopNetwork();
         tray.Visible = false;
-        if (form is not null)
+        if (setupWindow is not null)
         {
-            form.AllowExit = true;
-            form.Close();
+            setupWindow.AllowExit = true;
+            setupWindow.Close();
         }
         if (devices is not null) devices.AllowExit = true;
         if (settingsPage is not null) settingsPage.AllowExit = true;
@@ -1293,7 +1292,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             maintenance.Dispose();
             searchWindow?.Dispose();
             fileFinder.Dispose();
-            form?.Dispose();
+            setupWindow?.Dispose();
             mainWindow?.Dispose();
             settingsPage?.Dispose();
             aiPage?.Dispose();
