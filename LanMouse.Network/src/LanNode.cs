@@ -45,7 +45,6 @@ public sealed partial class LanNode : IAsyncDisposable
     /// </summary>
     private long lastWakeAttempt = -30_000;
     private Task? disposal;
-    // The topology, endpoint, and queue of one authenticated control session move together.
     private readonly SemaphoreSlim utilityGate = new(1);
     /// <summary>
     /// Maps a 32-character search result token to the control session that produced it and the
@@ -53,6 +52,7 @@ public sealed partial class LanNode : IAsyncDisposable
     /// can be revealed.
     /// </summary>
     private readonly ConcurrentDictionary<string, (Guid Session, string Path)> revealTickets = new(StringComparer.Ordinal);
+    // The topology, endpoint, and queue of one authenticated control session move together.
     private InputOutbox? inputOutbox;
     public string LastDiagnostic { get; private set; } = "";
     private DisplayTopology? remoteTopology;
@@ -175,7 +175,7 @@ public sealed partial class LanNode : IAsyncDisposable
             // A peer only refreshes discovery in this loop; only a main connects outward. Each
             // ScanAsync call paces the loop.
             if (settings.Role != ComputerRole.Main) continue;
-            Guid control;
+            Guid selectedId;
             lock (gate)
             {
                 // continue inside lock releases the gate before the next iteration, so an existing
@@ -185,12 +185,12 @@ public sealed partial class LanNode : IAsyncDisposable
                 // A selected id that is no longer among saved bindings is not retried.
                 if (selected is null ||
                     bindings.Snapshot.Peers.FirstOrDefault(p => p.DeviceId == selected) is null) continue;
-                control = selected.Value;
+                selectedId = selected.Value;
             }
-            await WakeIfOfflineAsync(control);
+            await WakeIfOfflineAsync(selectedId);
             // The result is ignored; a failed attempt is simply retried on the next pass after
             // another scan.
-            _ = await ConnectAsync(control, stop.Token, false);
+            _ = await ConnectAsync(selectedId, stop.Token, false);
         }
     }
 
@@ -642,19 +642,17 @@ public sealed partial class LanNode : IAsyncDisposable
             // Only the bound main's device id counts as an existing binding; any other device must
             // ask to join. A hello under that id, joining or not, must carry the pinned certificate.
             PeerBinding? binding = bindings.Snapshot.Main is { } main && main.DeviceId == hello.DeviceId ? main : null;
-            bool announcedUnbinding = false;
             if (binding is null)
             {
                 if (!hello.Join) throw new UnauthorizedAccessException("这台副电脑尚未被此主电脑绑定。");
-                // This binding is built only for the reply and is not saved here.
+                // Not saved here: a join saves it below, once the session is accepted.
                 binding = new(hello.DeviceId, hello.Name, endpoint.Address, endpoint.Port, DeviceCredential.Fingerprint(stream.RemoteCertificate));
             }
             else if (binding.Fingerprint != DeviceCredential.Fingerprint(stream.RemoteCertificate))
             {
                 // A "-" pairing code on a mismatched credential is how a main announces it has
                 // unbound, so it gets the Rebind code instead of a plain refusal.
-                announcedUnbinding = hello.PairingCode == "-";
-                throw new UnauthorizedAccessException(announcedUnbinding ? "Rebind"
+                throw new UnauthorizedAccessException(hello.PairingCode == "-" ? "Rebind"
                     : "副电脑凭据已变化");
             }
 
@@ -807,7 +805,7 @@ public sealed partial class LanNode : IAsyncDisposable
                 await tcp.ConnectAsync(target, initial.Token);
                 ConfigureFileLink(tcp);
                 using SslStream stream = new(tcp.GetStream(), false, (_, remote, _, _) =>
-                    DeviceCredential.Matches(remote, id) && DeviceCredential.Fingerprint(remote!) == pin.Fingerprint);
+                    DeviceCredential.Matches(remote, id) && DeviceCredential.Fingerprint(remote) == pin.Fingerprint);
                 await stream.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
                 {
                     TargetHost = "LanMousePlus",
@@ -1056,9 +1054,8 @@ public sealed partial class LanNode : IAsyncDisposable
 
     private async Task ServeUtilityAsync(SslStream stream, WireMessage request, string fingerprint, CancellationToken handshake)
     {
-        object sessionGate = gate;
         CancellationToken sessionToken;
-        lock (sessionGate)
+        lock (gate)
         {
             PeerBinding? binding = bindings.Snapshot.Main;
             if (settings.SharingPaused || serverSession is null || serverSession.IsCancellationRequested ||
@@ -1101,11 +1098,11 @@ public sealed partial class LanNode : IAsyncDisposable
             if (request.Kind == "Search")
             {
                 FileSearchQuery query = request.Search?.Validate() ?? throw new InvalidDataException("搜索条件无效。");
-                FileSearchReply result = await options.SearchFiles!((query), timeout.Token);
+                FileSearchReply result = await options.SearchFiles!(query, timeout.Token);
                 // At most 40 hits are sent. Hits are then trimmed from the end until the
-                // serialized reply fits 32768 bytes, possibly down to zero.
+                // serialized reply fits one wire frame, possibly down to zero.
                 FileSearchHit[] hits = [.. result.Hits.Take(40)];
-                while (hits.Length > 0 && JsonSerializer.SerializeToUtf8Bytes(response with { SearchReply = result with { Hits = hits } }).Length > 32768)
+                while (hits.Length > 0 && JsonSerializer.SerializeToUtf8Bytes(response with { SearchReply = result with { Hits = hits } }).Length > WireProtocol.MaxBytes)
                     Array.Resize(ref hits, hits.Length - 1);
                 timeout.Token.ThrowIfCancellationRequested();
                 // Tickets are replaced only after a completed search, so a cancelled search leaves
