@@ -19,7 +19,7 @@ internal sealed partial class WindowsFileClipboard : IFileClipboardAccess
 
     internal WindowsFileClipboard() => UseStandIn(ref standIn);
 
-    partial void UseStandIn(ref IFileClipboardAccess? host);
+    partial void UseStandIn(ref IFileClipboardAccess? standIn);
 
     [DllImport("user32.dll")]
     private static extern uint GetClipboardSequenceNumber();

@@ -53,8 +53,8 @@ internal sealed class FileClipboardStandIn(string path) : IFileClipboardAccess
 /// </summary>
 internal sealed partial class WindowsFileClipboard
 {
-    partial void UseStandIn(ref IFileClipboardAccess? host) =>
-        host = new FileClipboardStandIn(Environment.GetEnvironmentVariable(FileClipboardStandIn.PathVariable) is { Length: > 0 } file
+    partial void UseStandIn(ref IFileClipboardAccess? standIn) =>
+        standIn = new FileClipboardStandIn(Environment.GetEnvironmentVariable(FileClipboardStandIn.PathVariable) is { Length: > 0 } file
             ? file
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LanMousePlus-clipboard.txt"));
 }
