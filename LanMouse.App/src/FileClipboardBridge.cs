@@ -145,8 +145,8 @@ internal sealed class FileClipboardBridge : IDisposable
                 }
                 else
                 {
-                    var productData = clipboard.IsProductData;
-                    var paths = productData ? Array.Empty<string>() : clipboard.ReadFiles();
+                    var placeholder = clipboard.IsPlaceholder;
+                    var paths = placeholder ? Array.Empty<string>() : clipboard.ReadFiles();
                     // The clipboard changed while it was being read, so the paths may be torn.
                     // Returning before lastSequence is updated makes the next poll read it again.
                     if (clipboard.Sequence != sequence)
@@ -155,7 +155,7 @@ internal sealed class FileClipboardBridge : IDisposable
                     }
 
                     lastSequence = sequence;
-                    if (productData)
+                    if (placeholder)
                     {
                         ownedSequence = sequence;
                     }

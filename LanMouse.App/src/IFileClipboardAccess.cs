@@ -13,7 +13,7 @@ internal interface IFileClipboardAccess
     bool IsRemoteMirror { get; }
 
     /// <summary>True when the clipboard holds the program's own paste-blocking placeholder.</summary>
-    bool IsProductData { get; }
+    bool IsPlaceholder { get; }
 
     /// <summary>The copied files and folders; empty when the clipboard holds no file list.</summary>
     string[] ReadFiles();

@@ -28,7 +28,7 @@ internal sealed partial class WindowsFileClipboard : IFileClipboardAccess
 
     public bool IsRemoteMirror => standIn?.IsRemoteMirror ?? Clipboard.ContainsData(MirrorFormat);
 
-    public bool IsProductData => standIn?.IsProductData ?? Clipboard.ContainsData(PlaceholderFormat);
+    public bool IsPlaceholder => standIn?.IsPlaceholder ?? Clipboard.ContainsData(PlaceholderFormat);
 
     public string[] ReadFiles()
     {

@@ -14,7 +14,7 @@ internal sealed class FileClipboardStandIn(string path) : IFileClipboardAccess
 
     public uint Sequence => Read().Sequence;
     public bool IsRemoteMirror => Read().Kind == "mirror";
-    public bool IsProductData => Read().Kind == "placeholder";
+    public bool IsPlaceholder => Read().Kind == "placeholder";
     public string[] ReadFiles() => Read() is { Kind: "files" or "mirror" } state ? state.Paths : [];
     public void WriteFiles(string[] paths) => Write("mirror", paths);
     public void BlockPaste() => Write("placeholder", []);

@@ -115,7 +115,7 @@ public sealed class FileBridgeTests : IDisposable
         var offer = new FileOffer(Guid.NewGuid(), 5, [new("x.bin", false, 10, 0)]);
         var first = store.ReceiveAsync(new Stalled(), offer, default);
         // The bridge owns the clipboard while files arrive, so nothing stale is pasted.
-        Assert.True(clipboard.IsProductData);
+        Assert.True(clipboard.IsPlaceholder);
 
         enabled = false;
         bridge.Poll();
@@ -153,7 +153,7 @@ public sealed class FileBridgeTests : IDisposable
     {
         public uint Sequence => inner.Sequence;
         public bool IsRemoteMirror => inner.IsRemoteMirror;
-        public bool IsProductData => inner.IsProductData;
+        public bool IsPlaceholder => inner.IsPlaceholder;
         public void WriteFiles(string[] paths) => inner.WriteFiles(paths);
         public void BlockPaste() => inner.BlockPaste();
         public void Clear() => inner.Clear();
