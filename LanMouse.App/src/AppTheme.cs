@@ -99,7 +99,7 @@ internal static class AppTheme
         themedControls.Add(control, control);
         var originalForeground = control.ForeColor;
         // This must be read before the switch below replaces BackColor.
-        var panelOnLightSurface = control is Panel && control.BackColor.ToArgb() == Color.White.ToArgb();
+        var whitePanel = control is Panel && control.BackColor.ToArgb() == Color.White.ToArgb();
         // Maps the foreground colour set in the designer to a palette role. Strong red becomes
         // Error, DarkOrange becomes Warning, strong blue becomes Accent, and mid-range bluish grey
         // becomes Muted. Anything else becomes Text. The checks run in order, so the first match
@@ -175,8 +175,8 @@ internal static class AppTheme
             case Panel panel:
                 // Only a white panel becomes a rounded Surface card. Other panels take the
                 // parent's colour so they blend in, or Background when they have no parent.
-                panel.BackColor = panelOnLightSurface ? Surface : panel.Parent?.BackColor ?? Background;
-                if (!panelOnLightSurface) break;
+                panel.BackColor = whitePanel ? Surface : panel.Parent?.BackColor ?? Background;
+                if (!whitePanel) break;
                 panel.SizeChanged += (_, _) => Round(panel, 14);
                 Round(panel, 14);
                 break;

@@ -64,13 +64,13 @@ internal class ThemedForm : Form
             // Layout is suspended so the padding and size changes below are applied as one pass.
             SuspendLayout();
             AppTheme.Apply(this);
-            var headerHeight = HeaderHeight + 2;
+            var chromeHeight = HeaderHeight + 2;
             // The top padding reserves the header, so docked content starts below the title bar.
             Padding = new Padding(1, HeaderHeight, 1, 1);
             // The client area grows by the header plus the border, so the designed content keeps
             // its size.
-            ClientSize = new Size(ClientSize.Width + 2, ClientSize.Height + headerHeight);
-            MinimumSize = new Size(MinimumSize.Width, MinimumSize.Height + headerHeight);
+            ClientSize = new Size(ClientSize.Width + 2, ClientSize.Height + chromeHeight);
+            MinimumSize = new Size(MinimumSize.Width, MinimumSize.Height + chromeHeight);
             close = Chrome("×", "CloseWindow", Close);
             minimize = Chrome("−", "MinimizeWindow", () => WindowState = FormWindowState.Minimized);
             maximize = Chrome("□", "MaximizeWindow", ToggleMaximize);
