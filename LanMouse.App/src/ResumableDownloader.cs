@@ -33,7 +33,7 @@ internal sealed class ResumableDownloader : IFileDownloader, IDisposable
     public int Resumes { get; private set; }
 
     /// <param name="log">可为 null：此时不写日志。</param>
-    /// <param name="handler">可替换为测试桩；默认连接超时 15 秒，总时长不限，由空闲超时兜底。</param>
+    /// <param name="handler">可替换为测试桩；默认总时长不限，连接也由空闲超时兜底。</param>
     public ResumableDownloader(string cacheDirectory, UpdateLog? log = null,
         HttpMessageHandler? handler = null, int attempts = 4,
         Func<int, TimeSpan>? backoff = null, TimeSpan? idleTimeout = null)

@@ -1068,7 +1068,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             {
                 try
                 {
-                    updater.Channel = beta ? "beta" : "stable";
+                    updater.Channel = beta ? UpdateEndpoints.Beta : UpdateEndpoints.Stable;
                     ManualCheckAsync();
                 }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException)

@@ -1,6 +1,6 @@
 namespace LanMouse.App;
 
-/// <summary>Where the updater stands; the tray names the middle four, a check can end in the rest.</summary>
+/// <summary>Where the updater stands; the tray names Available, Downloading and Ready.</summary>
 internal enum UpdateStage
 {
     Idle,
