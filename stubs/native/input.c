@@ -16,7 +16,7 @@
  * - The other computer's devices are the file named by LANMOUSE_INPUT_INJECTED: SendInput appends
  *   one line per injected event in the same words (an absolute move is "moveto X Y" in pixels).
  *   Without that file SendInput refuses (returns 0, last error 5), as Windows does when blocked.
- * - SetThreadExecutionState appends "power 0xFLAGS" to LANMOUSE_POWER_LOG when it is set.
+ * - SetThreadExecutionState appends "power 0xFLAGS TICKS" to LANMOUSE_POWER_LOG when it is set.
  * - The screen is the X display's (DISPLAY), the one Mono's Windows Forms reports.
  */
 #define _GNU_SOURCE
@@ -73,10 +73,10 @@ static void screen(int *width, int *height)
         void *(*open)(const char *) = x11 ? (void *(*)(const char *))dlsym(x11, "XOpenDisplay") : NULL;
         void *display = open ? open(NULL) : NULL;
         if (display) {
-            int (*fallback)(void *) = (int (*)(void *))dlsym(x11, "XDefaultScreen");
+            int (*defaultScreen)(void *) = (int (*)(void *))dlsym(x11, "XDefaultScreen");
             int (*dw)(void *, int) = (int (*)(void *, int))dlsym(x11, "XDisplayWidth");
             int (*dh)(void *, int) = (int (*)(void *, int))dlsym(x11, "XDisplayHeight");
-            int number = fallback(display);
+            int number = defaultScreen(display);
             w = dw(display, number);
             h = dh(display, number);
         }
@@ -333,9 +333,9 @@ uint32_t SendInput(uint32_t count, INPUT *inputs, int size)
         }
         static const uint32_t downFlag[6] = {0, 0x02, 0x08, 0x20, 0x80, 0x80};
         for (int b = 1; b <= 5; b++) {
-            int x = b > 3 ? (int)m->mouseData == b - 3 : 1;
-            if (x && (m->flags & downFlag[b])) { fprintf(injected, "down %d\n", b); setKey(buttonKey[b], 1); }
-            if (x && (m->flags & (downFlag[b] << 1))) { fprintf(injected, "up %d\n", b); setKey(buttonKey[b], 0); }
+            int applies = b > 3 ? (int)m->mouseData == b - 3 : 1;
+            if (applies && (m->flags & downFlag[b])) { fprintf(injected, "down %d\n", b); setKey(buttonKey[b], 1); }
+            if (applies && (m->flags & (downFlag[b] << 1))) { fprintf(injected, "up %d\n", b); setKey(buttonKey[b], 0); }
         }
         if (m->flags & 0x0800) fprintf(injected, "wheel %d\n", (int)m->mouseData);
         if (m->flags & 0x1000) fprintf(injected, "hwheel %d\n", (int)m->mouseData);
