@@ -137,8 +137,8 @@ public sealed class CoreTests : IDisposable
         var store = new LayoutStore(directory);
         var left = Place(-1280, 0);
         store.Save(left, Local, Remote);
-        Assert.Equal(left.Screens, store.LoadCompatible(Local, Remote, out var same)!.Screens);
-        Assert.False(same);
+        Assert.Equal(left.Screens, store.LoadCompatible(Local, Remote, out var adjusted)!.Screens);
+        Assert.False(adjusted);
 
         var resized = Topology(RemoteId, ("R1", 0, 0, 1600, 900));
         var recovered = store.LoadCompatible(Local, resized, out var changed)!;

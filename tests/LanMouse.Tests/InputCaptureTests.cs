@@ -77,7 +77,7 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
         await engine.Stopped;
     }
 
-    private static void Press(params string[] lines) => File.AppendAllLines(Feed, lines);
+    private static void Input(params string[] lines) => File.AppendAllLines(Feed, lines);
 
     private string[] Received() => injected.Select(e => $"{e.Kind} {e.X} {e.Y} {e.Code} {e.ScreenId}").ToArray();
 
@@ -87,10 +87,10 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
     [Fact]
     public async Task CrossingDrivesTheSecondaryAndTheWayBackReturnsTheCursor()
     {
-        Press("move 2000 0");
+        Input("move 2000 0");
         await Loopback.Until(() => engine.ControllingRemote);
         Assert.StartsWith("正在控制副电脑", status.Last());
-        Press("move 30 5", "down 1", "up 1", "keydown 0x41 0x1e", "keyup 0x41 0x1e", "move -3000 0");
+        Input("move 30 5", "down 1", "up 1", "keydown 0x41 0x1e", "keyup 0x41 0x1e", "move -3000 0");
         await Loopback.Until(() => !engine.ControllingRemote);
         await Loopback.Until(() => injected.Count == 6);
         Assert.Equal(new[]
@@ -109,12 +109,12 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
     [Fact]
     public async Task HotkeyReturnsControlAndReleasesTheSecondary()
     {
-        Press("move 2000 0", "keydown 0xA2", "keydown 0xA4", "keydown 0x1B");
+        Input("move 2000 0", "keydown 0xA2", "keydown 0xA4", "keydown 0x1B");
         await Loopback.Until(() => injected.Count == 5);
         Assert.False(engine.ControllingRemote);
         // The main's own key state never saw the Ctrl the secondary got.
         Assert.False(NativeInput.AlreadyPressed(new(InputKind.KeyDown, Code: 0xA2)));
-        Press("keyup 0x1B", "keyup 0xA4", "keyup 0xA2", "move 5 0");
+        Input("keyup 0x1B", "keyup 0xA4", "keyup 0xA2", "move 5 0");
         await Task.Delay(300);
         Assert.Equal(new[]
         {
@@ -128,7 +128,7 @@ public sealed class InputCaptureTests(InputCaptureTests.Pair pair) : IClassFixtu
     [Fact]
     public async Task StoppingWhileControllingReleasesWhatTheSecondaryHolds()
     {
-        Press("move 2000 0", "keydown 0x41 0x1e", "down 1");
+        Input("move 2000 0", "keydown 0x41 0x1e", "down 1");
         await Loopback.Until(() => injected.Count == 3);
         engine.Dispose();
         await engine.Stopped;

@@ -89,7 +89,7 @@ public sealed class UpdateTests : IDisposable
         }
         using var downloader = new ResumableDownloader(dir);
         var source = new UpdateFeedSource(server.BaseUrl, downloader);
-        var feed = await source.GetReleaseFeed(NullVelopackLogger.Instance, "app", "stable");
+        var feed = await source.GetReleaseFeed(NullVelopackLogger.Instance, "app", UpdateEndpoints.Stable);
         string local = Path.Combine(dir, "app.nupkg");
 
         Task download = source.DownloadReleaseEntry(NullVelopackLogger.Instance, feed.Assets.Single(), local, _ => { }, default);
@@ -167,7 +167,7 @@ public sealed class UpdateTests : IDisposable
 
     /// <summary>
     /// Stands between the downloader and the feed: refuses the first connection, cuts the body of
-    /// the first response (a broken connection), or moves the start of a Range request so the 206
+    /// each response (a broken connection), or moves the start of a Range request so the 206
     /// starts elsewhere.
     /// </summary>
     private sealed class Tamper() : DelegatingHandler(new HttpClientHandler())
