@@ -1038,8 +1038,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             if (manual) ShowSettings();
             return;
         }
-        // Holding Ctrl while opening the update page shows the update channel
-        // switch.
+        // Holding Ctrl while opening the update page shows the update channel switch.
         bool switching = manual && (Control.ModifierKeys & Keys.Control) != 0;
         if (manual)
         {
